@@ -1,0 +1,9 @@
+namespace Rentetor.Rendering
+{
+    enum EShadowReceiverType
+    {
+        normal,
+        floor,
+        simplified,
+    }
+}

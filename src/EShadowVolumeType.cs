@@ -1,0 +1,10 @@
+using UnityEngine;
+
+namespace Rentetor.Rendering
+{
+    enum EShadowVolumeType
+    {
+        Receiver,
+        Caster,
+    }
+}

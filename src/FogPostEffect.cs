@@ -1,0 +1,14 @@
+using UnityEngine;
+
+/// <summary>
+/// Also runs in edit mode so the fog shows in the scene view.
+/// </summary>
+[ExecuteInEditMode]
+public class FogPostEffect : MonoBehaviour {
+    [SerializeField] private Material _fogMaterial;
+
+    private void OnRenderImage(RenderTexture source, RenderTexture destination) {
+        // A null _fogMaterial makes Blit copy the image without fog.
+        Graphics.Blit(source, destination, _fogMaterial);
+    }
+}

@@ -1,0 +1,7 @@
+namespace Rentetor.Rendering
+{
+    interface IOrthographicVolumesCallback
+    {
+        void UpdateVolumes();
+    }
+}

@@ -1,0 +1,7 @@
+namespace Rentetor.Rendering
+{
+    public interface IShadowListener
+    {
+        void UpdateShadow();
+    }
+}
