@@ -1,10 +1,7 @@
 using System;
 using Rentetor.Tools;
-using Rentetor.Tools.References;
-using Rentetor.Values;
+using Values;
 using UnityEngine;
-using UnityEngine.Events;
-using Event = Rentetor.Tools.References.Event;
 
 namespace Rentetor.Rendering
 {

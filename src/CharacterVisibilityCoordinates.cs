@@ -1,7 +1,6 @@
 using System;
 using Rentetor.Tools;
 using UnityEngine;
-using UnityEngine.Assertions;
 using UnityEngine.Rendering;
 
 

@@ -30,8 +30,8 @@ namespace Rentetor.Rendering
             public CharacterAnimShadow Value => this;     
 
             /// <summary>
-            /// Caster volumes are added only if CastShadow is set, receiver volumes only for
-            /// Primitive when ReceiveShadow is set; other types add nothing.
+            /// Caster volumes are added only if CastShadow is set, receiver volumes only if
+            /// ReceiveShadow is set.
             /// </summary>
             internal void FillVolumes(SCellPosition cell, EShadowVolumeType type, List<SOrthographicShadowVolume> volumes) {
                 switch(type)
@@ -41,7 +41,7 @@ namespace Rentetor.Rendering
                             break;
                         FillVolumes(cell, _casterVolumes, volumes);
                         break;
-                    case EShadowVolumeType.Primitive:
+                    case EShadowVolumeType.Receiver:
                         if(!ReceiveShadow)
                             break;
                         FillVolumes(cell, _receiverVolumes, volumes);

@@ -5,7 +5,6 @@ using Rentetor.Tools;
 using System;
 using System.Linq;
 using Sirenix.Utilities;
-using Rentetor.MetalSlug.Rendering;
 using Rentetor.MetalSlug.LevelBuilding;
 using Rentetor.MetalSlug;
 using UnityEngine.Tilemaps;

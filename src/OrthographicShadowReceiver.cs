@@ -129,7 +129,7 @@ namespace Rentetor.Rendering
             List<PoolableReceiverData> receiverDatas = ReceiverDatas;
             int count = receiverDatas.Count;
             // floor takes precedence over simplifiedShadow when both are set.
-            EShadowReceiverType type = floor ? EShadowReceiverType.floor : simplifiedShadow ? EShadowReceiverType.simple : EShadowReceiverType.normal;
+            EShadowReceiverType type = floor ? EShadowReceiverType.floor : simplifiedShadow ? EShadowReceiverType.simplified : EShadowReceiverType.normal;
             for (int i = 0; i < count; i++)
             {
                 var data = receiverDatas[i];

@@ -1,6 +1,3 @@
-using SerializedDictionaryAssembly;
-using SystemExtensionsAssembly;
-
 using System;
 using System.Collections.Generic;
 
@@ -34,6 +31,23 @@ namespace Rentetor.Rendering
 
         public void CallShadowChange()
         {
+        }
+
+        /// <summary>
+        /// A tile named in the table uses its entry and reports its simplified-shadow flag; any
+        /// other tile falls back to the default shadow with the flag left false.
+        /// </summary>
+        internal void FillVolumes( TilemapExtensions.TilePosition<TileBase> tile, EShadowVolumeType type, List<SOrthographicShadowVolume> volumes, out bool containSimpleShade )
+        {
+            containSimpleShade = false;
+            if( _tableByTileName.TryGetValue( tile.tile.name, out var data ) )
+            {
+                data.FillVolumes( tile, type, volumes );
+                containSimpleShade = data.ReceiveSimplifiedShadows;
+                return;
+            }
+
+            _defaultShadow.FillVolumes( tile, type, volumes );
         }
 
         [Serializable]

@@ -1,6 +1,5 @@
 using Rentetor.Tools;
 using UnityEngine;
-using UnityEngine.Assertions;
 using UnityEngine.Rendering;
 
 

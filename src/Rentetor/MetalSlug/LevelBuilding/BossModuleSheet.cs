@@ -1,0 +1,8 @@
+using UnityEngine;
+
+namespace Rentetor.MetalSlug.LevelBuilding
+{
+    public class BossModuleSheet : ScriptableObject
+    {
+    }
+}

@@ -1,0 +1,11 @@
+namespace Rentetor.MetalSlug.Missions
+{
+    public enum EBiome
+    {
+        DesertTown,
+        DesertRuins,
+        Jungle,
+        City,
+        BlackMarket,
+    }
+}
