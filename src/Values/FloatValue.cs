@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using UnityEngine;
 
 namespace Values
@@ -11,7 +10,7 @@ namespace Values
     {
         [SerializeField] private float _value;
 
-        private readonly List<(UnityEngine.Object listener, Action callback)> _listeners = new List<(UnityEngine.Object, Action)>();
+        private Action _onValueChange;
 
         public float Value
         {
@@ -20,30 +19,17 @@ namespace Values
             {
                 if (_value == value) return;
                 _value = value;
-                NotifyListeners();
+                _onValueChange?.Invoke();
             }
         }
 
         /// <summary>
-        /// Registers or unregisters callback for listener; pass the same delegate instance for
-        /// both. Registering twice keeps a single entry.
+        /// Registers or unregisters a callback; pass the same delegate instance for both.
         /// </summary>
         public void Listen(UnityEngine.Object listener, Action callback, bool toggle)
         {
-            _listeners.RemoveAll(entry => ReferenceEquals(entry.listener, listener) && entry.callback == callback);
-            if (toggle && callback != null) _listeners.Add((listener, callback));
-        }
-
-        /// <summary>
-        /// Listeners destroyed without unregistering are dropped instead of called.
-        /// </summary>
-        private void NotifyListeners()
-        {
-            _listeners.RemoveAll(entry => !ReferenceEquals(entry.listener, null) && entry.listener == null);
-            foreach (var (_, callback) in _listeners.ToArray())
-            {
-                callback();
-            }
+            if (toggle) _onValueChange += callback;
+            else _onValueChange -= callback;
         }
     }
 }

@@ -9,7 +9,6 @@ namespace Rentetor.Tools
     public class PoolableList<T> : IPoolable, IDisposable
     {
         private readonly List<T> _list = new List<T>();
-        private bool _isFree;
 
         public List<T> List => _list;
 
@@ -38,28 +37,13 @@ namespace Rentetor.Tools
             return pooled;
         }
 
-        /// <summary>
-        /// Gives the list back to the pool; a second call does nothing.
-        /// </summary>
-        public void Free()
-        {
-            if (_isFree) return;
-            StaticPooler<PoolableList<T>>.Free(this);
-        }
+        public void Free() => StaticPooler<PoolableList<T>>.Free(this);
 
         public void Dispose() => Free();
 
-        public void Prepare()
-        {
-            _isFree = false;
-            _list.Clear();
-        }
+        public void Prepare() => _list.Clear();
 
-        public void ResetElement()
-        {
-            _isFree = true;
-            _list.Clear();
-        }
+        public void ResetElement() => _list.Clear();
     }
 
     public static class PoolableListExtensions

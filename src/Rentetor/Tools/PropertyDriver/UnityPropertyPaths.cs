@@ -7,9 +7,6 @@ namespace Rentetor.Tools.PropertyDriver
         /// upper-cased, e.g. enabled gives m_Enabled.
         /// </summary>
         public static string GetSetterPropertyPath(string propertyName)
-        {
-            if (string.IsNullOrEmpty(propertyName)) return propertyName;
-            return "m_" + char.ToUpperInvariant(propertyName[0]) + propertyName.Substring(1);
-        }
+            => "m_" + char.ToUpperInvariant(propertyName[0]) + propertyName.Substring(1);
     }
 }
