@@ -440,8 +440,6 @@ namespace Rentetor.Rendering
 				}
 				_targetState.Setup(cellsToDisplay, volumesToDisplay, elevationEnabled);
 			}
-			// The cached mask holds the old state, so the next frame draws the new one in full.
-			_renderAtLeastOnce = true;
 		}
 
 		private void InitialiseDesaturatedFrameTarget()

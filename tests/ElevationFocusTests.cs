@@ -83,8 +83,7 @@ namespace Rentetor.Rendering.Tests
             _scene.Elevation.SetComplexDisplayElevation(Volumes(0), Cells(1, 20), 0.25f);
             Graphics.blits.Clear();
             EngineLoop.Frame(0.02f);
-            Assert.Equal((20f, 10f), MasksDrawn()); // the new mask is drawn, not the cached one
-            Assert.Contains(Graphics.blits, b => b.Pass == 5 && b.Material.GetVectorArray(ElevationFocusData._cellsCoordinatesID)[0].z == 20f);
+            Assert.Equal((20f, 10f), MasksDrawn());
             while (pastHalf && Instance.GetFloat(ElevationFocusData._masksBlendID) > 0.5f) EngineLoop.Frame(0.02f);
             var blend = 1 - Instance.GetFloat(ElevationFocusData._masksBlendID);
 

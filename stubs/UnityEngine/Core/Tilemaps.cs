@@ -8,7 +8,9 @@ namespace UnityEngine
 {
     public class GridLayout : Behaviour
     {
-        public virtual Vector3 cellSize => new Vector3(1f, 1f, 0f);
+        public Vector3 cellSize => CellSize;
+
+        internal virtual Vector3 CellSize => new Vector3(1f, 1f, 0f);
 
         public Vector3 WorldToLocal(Vector3 worldPosition) => transform.InverseTransformPoint(worldPosition);
 
@@ -46,7 +48,7 @@ namespace UnityEngine
             set => _cellSize = value;
         }
 
-        internal Vector3 Size => _cellSize;
+        internal override Vector3 CellSize => _cellSize;
     }
 }
 
@@ -68,7 +70,7 @@ namespace UnityEngine.Tilemaps
         /// <summary>The Grid on this object or a parent, whose cell size the tilemap uses.</summary>
         public Grid layoutGrid => GetComponentInParent<Grid>();
 
-        public override Vector3 cellSize => layoutGrid != null ? layoutGrid.Size : base.cellSize;
+        internal override Vector3 CellSize => layoutGrid != null ? layoutGrid.cellSize : base.CellSize;
 
         /// <summary>The bounds of the used cells, max exclusive; empty when no tile is set.</summary>
         public BoundsInt cellBounds
