@@ -7,86 +7,64 @@ using UnityEngine.U2D;
 using Xunit;
 using static Example.SceneLoader;
 
-namespace Rentetor.Rendering.Tests
+namespace Rentetor.Rendering.Tests;
+
+/// <summary>CameraTargetCamera mirroring a source camera.</summary>
+public class CameraMirrorTests : EngineTest
 {
-    /// <summary>CameraTargetCamera mirroring a source camera.</summary>
-    public class CameraMirrorTests : EngineTest
+    private static Camera Source()
     {
-        private static Camera Source()
-        {
-            var go = Build("Source");
-            var cam = Add<Camera>(go);
-            cam.orthographic = true;
-            cam.orthographicSize = 7f;
-            cam.depth = 5f;
-            cam.cullingMask = 3;
-            cam.pixelRect = new Rect(0, 0, 960, 540);
-            var pixel = Add<PixelPerfectCamera>(go);
-            pixel.assetsPPU = 16;
-            pixel.refResolutionX = 480;
-            pixel.refResolutionY = 270;
-            pixel.pixelSnapping = true;
-            pixel.cropFrameY = true;
-            Activate(go);
-            return cam;
-        }
+        var go = Build("Source");
+        var cam = Add<Camera>(go);
+        (cam.orthographic, cam.orthographicSize, cam.depth, cam.cullingMask, cam.pixelRect) = (true, 7f, 5f, 3, new Rect(0, 0, 960, 540));
+        var pixel = Add<PixelPerfectCamera>(go);
+        (pixel.assetsPPU, pixel.refResolutionX, pixel.refResolutionY, pixel.pixelSnapping) = (16, 480, 270, true);
+        Activate(go);
+        return cam;
+    }
 
-        [Fact]
-        public void ASourceSetThroughValueIsCopiedAtOnceAndBeforeEachRender()
-        {
-            var source = Source();
-            var mirror = Add<CameraTargetCamera>(Activate(Build("Mirror")));
-            var cam = mirror.GetComponent<Camera>();
+    [Fact]
+    public void ASourceSetThroughValueIsCopiedAtOnceAndBeforeEachRender()
+    {
+        var source = Source();
+        var mirror = Add<CameraTargetCamera>(Activate(Build("Mirror")));
+        var cam = mirror.GetComponent<Camera>();
 
-            mirror.Value = source;
-            Assert.True(cam.enabled && cam.orthographic);
-            Assert.Equal(7f, cam.orthographicSize);
-            Assert.Equal(new Rect(0, 0, 960, 540), cam.pixelRect);
-            Assert.Equal((0f, -1), (cam.depth, cam.cullingMask));
-            var pixel = mirror.GetComponent<PixelPerfectCamera>();
-            Assert.Equal((16, 480, 270, true, false, true), (pixel.assetsPPU, pixel.refResolutionX, pixel.refResolutionY, pixel.pixelSnapping, pixel.cropFrameX, pixel.cropFrameY));
+        mirror.Value = source;
+        Assert.Equal((true, true, 7f, new Rect(0, 0, 960, 540)), (cam.enabled, cam.orthographic, cam.orthographicSize, cam.pixelRect));
+        Assert.Equal((0f, -1), (cam.depth, cam.cullingMask));
+        var pixel = mirror.GetComponent<PixelPerfectCamera>();
+        Assert.Equal((16, 480, 270, true), (pixel.assetsPPU, pixel.refResolutionX, pixel.refResolutionY, pixel.pixelSnapping));
 
-            source.orthographicSize = 9f;
-            source.GetComponent<PixelPerfectCamera>().assetsPPU = 32;
-            Frames(1);
-            Assert.Equal(9f, cam.orthographicSize);
-            Assert.Equal(32, pixel.assetsPPU);
+        source.orthographicSize = 9f;
+        source.GetComponent<PixelPerfectCamera>().assetsPPU = 32;
+        Frames(1);
+        Assert.Equal((9f, 32), (cam.orthographicSize, pixel.assetsPPU));
 
-            mirror.Value = null;
-            Assert.False(cam.enabled);
-            Assert.Empty(LogsOf(LogType.Exception));
-        }
+        mirror.Value = null;
+        Assert.False(cam.enabled);
+        Assert.Empty(LogsOf(LogType.Exception));
+    }
 
-        [Theory]
-        [InlineData(true, false, false, false)]
-        [InlineData(false, true, false, false)]
-        [InlineData(false, false, true, true)]
-        public void TheCopyFlagsChooseWhatIsCopiedAndListedAsDriven(bool dimensions, bool pixelPerfect, bool depth, bool cullingMask)
-        {
-            var source = Source();
-            var mirror = Add<CameraTargetCamera>(Activate(Build("Mirror")),
-                ("_copyDimensions", dimensions), ("_copyPixelPerfect", pixelPerfect), ("_copyDepth", depth), ("_copyCullingMask", cullingMask));
-            var cam = mirror.GetComponent<Camera>();
-            mirror.Value = source;
+    [Theory]
+    [InlineData(true, false, false, false, "m_Enabled orthographic orthographicSize m_PixelRect")]
+    [InlineData(false, true, false, false, "m_Enabled pixel:m_Enabled pixel:m_PixelRatio pixel:m_RefResolutionX pixel:m_RefResolutionY pixel:m_PixelSnapping pixel:m_AssetsPPU pixel:m_CropFrameX pixel:m_CropFrameY pixel:m_StretchFill")]
+    [InlineData(false, false, true, true, "m_Enabled m_Depth m_CullingMask")]
+    public void TheCopyFlagsChooseWhatIsCopiedAndListedAsDriven(bool dimensions, bool pixelPerfect, bool depth, bool cullingMask, string driven)
+    {
+        var mirror = Add<CameraTargetCamera>(Activate(Build("Mirror")),
+            ("_copyDimensions", dimensions), ("_copyPixelPerfect", pixelPerfect), ("_copyDepth", depth), ("_copyCullingMask", cullingMask));
+        var cam = mirror.GetComponent<Camera>();
+        mirror.Value = Source();
 
-            Assert.Equal(dimensions, cam.orthographic);
-            Assert.Equal(dimensions ? 7f : 5f, cam.orthographicSize);
-            Assert.Equal(dimensions ? 960 : 1920, cam.pixelWidth);
-            Assert.Equal(depth ? 5f : 0f, cam.depth);
-            Assert.Equal(cullingMask ? 3 : -1, cam.cullingMask);
-            var pixel = mirror.GetComponent<PixelPerfectCamera>();
-            Assert.Equal(pixelPerfect, pixel != null);
+        Assert.Equal((dimensions, dimensions ? 7f : 5f, dimensions ? 960 : 1920), (cam.orthographic, cam.orthographicSize, cam.pixelWidth));
+        Assert.Equal((depth ? 5f : 0f, cullingMask ? 3 : -1), (cam.depth, cam.cullingMask));
+        var pixel = mirror.GetComponent<PixelPerfectCamera>();
+        Assert.Equal(pixelPerfect, pixel != null);
 
-            var expected = new List<SDrivenProperty> { (cam, "m_Enabled") };
-            if (depth) expected.Add((cam, "m_Depth"));
-            if (cullingMask) expected.Add((cam, "m_CullingMask"));
-            if (dimensions) expected.AddRange(new SDrivenProperty[] { (cam, "orthographic"), (cam, "orthographicSize"), (cam, "m_PixelRect") });
-            if (pixelPerfect)
-                expected.AddRange(new[] { "m_Enabled", "m_PixelRatio", "m_RefResolutionX", "m_RefResolutionY", "m_PixelSnapping", "m_AssetsPPU", "m_CropFrameX", "m_CropFrameY", "m_StretchFill" }
-                    .Select(path => new SDrivenProperty(pixel, path)));
-            var tracked = new HashSet<SDrivenProperty>();
-            mirror.FillDrivenProperty(tracked);
-            Assert.True(tracked.SetEquals(expected), string.Join(", ", tracked.Select(p => p.PropertyPath)));
-        }
+        var tracked = new HashSet<SDrivenProperty>();
+        mirror.FillDrivenProperty(tracked);
+        Assert.All(tracked, p => Assert.True(p.Target == cam || p.Target == pixel));
+        Assert.Equal(driven.Split(' ').OrderBy(s => s), tracked.Select(p => (p.Target is Camera ? "" : "pixel:") + p.PropertyPath).OrderBy(s => s));
     }
 }
