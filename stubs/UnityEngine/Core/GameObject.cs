@@ -93,6 +93,8 @@ namespace UnityEngine
 
         internal override void DestroyObject()
         {
+            // As the engine does, the whole object gets OnDisable before any of its components is destroyed.
+            if (activeInHierarchy) EngineLoop.ActiveChanged(this, false);
             foreach (var child in transform.children.ToArray()) child.gameObject.DestroyObject();
             foreach (var component in components.ToArray())
             {
