@@ -126,6 +126,5 @@ namespace UnityEngine
         /// <summary>A field-like event: its private backing field of the same name is what scripts read by reflection.</summary>
         public static event WillRenderCanvases willRenderCanvases;
 
-        public static void ForceUpdateCanvases() => willRenderCanvases?.Invoke();
     }
 }

@@ -27,8 +27,6 @@ namespace UnityEngine
         public bool activeSelf => _activeSelf;
         public bool activeInHierarchy => _activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
-        public bool CompareTag(string value) => tag == value;
-
         public void SetActive(bool value)
         {
             if (_activeSelf == value) return;

@@ -41,8 +41,6 @@ namespace UnityEngine
             obj.DestroyObject();
         }
 
-        public static void DestroyImmediate(Object obj) => Destroy(obj);
-
         internal virtual void DestroyObject() => destroyed = true;
 
         public static T Instantiate<T>(T original) where T : Object => (T)original.CloneObject(null);

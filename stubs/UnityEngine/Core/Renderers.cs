@@ -46,8 +46,6 @@ namespace UnityEngine
             }
         }
 
-        public bool HasPropertyBlock() => !_block.isEmpty;
-
         public void GetPropertyBlock(MaterialPropertyBlock properties) => properties.CopyFrom(_block);
 
         public void SetPropertyBlock(MaterialPropertyBlock properties)

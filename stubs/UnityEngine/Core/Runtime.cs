@@ -29,7 +29,6 @@ namespace UnityEngine
 
         public static event LogCallback logMessageReceived;
 
-        public static bool isPlaying => true;
         public static bool isBatchMode => false;
 
         internal static void Write(LogType type, string message, string stackTrace)

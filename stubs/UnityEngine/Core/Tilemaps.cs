@@ -31,8 +31,6 @@ namespace UnityEngine
             return new Vector3(cellPosition.x * size.x, cellPosition.y * size.y, cellPosition.z * size.z);
         }
 
-        public Vector3 CellToWorld(Vector3Int cellPosition) => LocalToWorld(CellToLocal(cellPosition));
-
         public Vector3 GetCellCenterLocal(Vector3Int position) => CellToLocal(position) + new Vector3(cellSize.x * 0.5f, cellSize.y * 0.5f, 0f);
 
         public Vector3 GetCellCenterWorld(Vector3Int position) => LocalToWorld(GetCellCenterLocal(position));
@@ -111,10 +109,5 @@ namespace UnityEngine.Tilemaps
             if (HasTile(position)) _matrices[position] = transform;
         }
 
-        public void ClearAllTiles()
-        {
-            _tiles.Clear();
-            _matrices.Clear();
-        }
     }
 }

@@ -7,7 +7,6 @@ namespace UnityEngine
 
         public MaterialPropertyBlock() { }
 
-        public bool isEmpty => m_Props.Count == 0;
         public void Clear() => m_Props.Clear();
 
         public void SetFloat(int nameID, float value) => m_Props.Set(nameID, value);

@@ -54,21 +54,6 @@ namespace UnityEngine
             return m_Pixels[y * m_Width + x];
         }
 
-        public void SetPixel(int x, int y, Color color)
-        {
-            if (x < 0 || y < 0 || x >= m_Width || y >= m_Height) return;
-            m_Pixels[y * m_Width + x] = color;
-        }
-
-        public Color[] GetPixels() => (Color[])m_Pixels.Clone();
-
-        public void SetPixels(Color[] colors)
-        {
-            if (colors == null) throw new ArgumentNullException(nameof(colors));
-            if (colors.Length < m_Pixels.Length) throw new ArgumentException("Array size must be at least width*height");
-            Array.Copy(colors, m_Pixels, m_Pixels.Length);
-        }
-
         // Shares the texture's own pixel buffer (only T = Color is supported).
         public NativeArray<T> GetRawTextureData<T>() where T : struct
         {

@@ -24,13 +24,6 @@ namespace UnityEngine
             m_Center = mn + m_Extents;
         }
 
-        public void Encapsulate(Vector3 point)
-        {
-            Vector3 mn = min, mx = max;
-            SetMinMax(new Vector3(Math.Min(mn.x, point.x), Math.Min(mn.y, point.y), Math.Min(mn.z, point.z)),
-                      new Vector3(Math.Max(mx.x, point.x), Math.Max(mx.y, point.y), Math.Max(mx.z, point.z)));
-        }
-
         // Inclusive of the faces, as in Unity.
         public bool Contains(Vector3 point)
         {
