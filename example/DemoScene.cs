@@ -127,7 +127,8 @@ namespace Example
         {
             var generatorObject = Build("Depth map generator");
             var cameraObject = Build("Depth map camera", generatorObject.transform);
-            var camera = Add<Camera>(cameraObject, ("<orthographic>k__BackingField", true));
+            var camera = Add<Camera>(cameraObject);
+            camera.orthographic = true;
             camera.enabled = false;
             MapGenerator = Add<OrthographicMapGenerator>(generatorObject, ("_tilemapProvider", DepthMapProvider), ("_camera", camera), ("_cameraTransform", cameraObject.transform));
             cameraObject.SetActive(true);
@@ -141,7 +142,7 @@ namespace Example
             cameraObject.transform.position = new Vector3(2f, 1f, -10f);
             MainCamera = Add<Camera>(cameraObject);
             MainCamera.orthographic = true;
-            Add<PixelPerfectCamera>(cameraObject, ("<assetsPPU>k__BackingField", 16));
+            Add<PixelPerfectCamera>(cameraObject).assetsPPU = 16;
             Add<CameraProcessor>(cameraObject, ("_zoomFactor", Zoom));
             ShadowProcessor = Add<OrthographicShadowProcessor>(cameraObject, ("_factory", Factory), ("_shadowCaster", Caster), ("_shadowReceiver", Receiver),
                 ("_characterVisibilityData", Visibility), ("_visibilityShader", VisibilityShader), ("_zoomFactor", Zoom));

@@ -70,7 +70,7 @@ namespace Rentetor.Rendering
         /// </summary>
         internal void RegisterShadow(Object caster, List<SOrthographicShadowVolume> volumes)
         {
-            OrthographicShadowFactory.Log($"OrthographicShadowReceiver.RegisterShadow", caster);
+            OrthographicShadowFactory.Log($"OrthographicShadowCaster.RegisterShadow", caster);
             
             var list = CasterDatas;
             for(int i = 0, e = list.Count; i < e; ++i)

@@ -61,7 +61,9 @@ namespace Rentetor.Rendering.Tests
             var go = Build("Main Camera");
             go.tag = "MainCamera";
             go.transform.position = new Vector3(0f, 0f, -10f);
-            Add<Camera>(go, ("<orthographic>k__BackingField", true), ("<orthographicSize>k__BackingField", orthographicSize));
+            var camera = Add<Camera>(go);
+            camera.orthographic = true;
+            camera.orthographicSize = orthographicSize;
             Activate(go);
         }
 
