@@ -43,16 +43,10 @@ namespace UnityEngine
         public int pixelHeight => Mathf.RoundToInt(pixelRect.height);
         public float aspect => pixelHeight == 0 ? 1f : (float)pixelWidth / pixelHeight;
 
-        public RenderBuffer[] targetColorBuffers { get; private set; }
-        public RenderBuffer targetDepthBuffer { get; private set; }
+        /// <summary>Plain: nothing is drawn, so the target buffers are not kept.</summary>
+        public void SetTargetBuffers(RenderBuffer colorBuffer, RenderBuffer depthBuffer) { }
 
-        public void SetTargetBuffers(RenderBuffer colorBuffer, RenderBuffer depthBuffer) => SetTargetBuffers(new[] { colorBuffer }, depthBuffer);
-
-        public void SetTargetBuffers(RenderBuffer[] colorBuffers, RenderBuffer depthBuffer)
-        {
-            targetColorBuffers = (RenderBuffer[])colorBuffers.Clone();
-            targetDepthBuffer = depthBuffer;
-        }
+        public void SetTargetBuffers(RenderBuffer[] colorBuffers, RenderBuffer depthBuffer) { }
 
         /// <summary>Copies the other camera's settings, and its transform and layer, as the engine does.</summary>
         public void CopyFrom(Camera other)

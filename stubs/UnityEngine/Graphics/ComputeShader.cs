@@ -41,7 +41,6 @@ namespace UnityEngine
         public float GetFloat(int nameID) => m_Values.TryGetValue(nameID, out var v) ? v switch { float f => f, int i => i, _ => 0f } : 0f;
         public int GetInt(int nameID) => m_Values.TryGetValue(nameID, out var v) ? v switch { int i => i, float f => (int)f, _ => 0 } : 0;
         public Vector4 GetVector(int nameID) => m_Values.TryGetValue(nameID, out var v) && v is Vector4 vec ? vec : default;
-        public Matrix4x4 GetMatrix(int nameID) => m_Values.TryGetValue(nameID, out var v) && v is Matrix4x4 m ? m : default;
         public Vector4[] GetVectorArray(int nameID) => m_Values.TryGetValue(nameID, out var v) && v is Vector4[] a ? (Vector4[])a.Clone() : null;
     }
 }

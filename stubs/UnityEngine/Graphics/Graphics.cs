@@ -33,7 +33,6 @@ namespace UnityEngine
         // Like Unity, dest (null = the screen) becomes the active render target.
         private static void Record(Texture source, RenderTexture dest, Material snapshot, int pass)
         {
-            if (dest != null) dest.Create();
             RenderTexture.active = dest;
             blits.Add(new BlitCall(source, dest, snapshot, pass));
         }

@@ -53,8 +53,6 @@ namespace UnityEngine
 
         public void SetMatrix(int nameID, Matrix4x4 value) => m_Props.Set(nameID, value);
         public void SetMatrix(string name, Matrix4x4 value) => SetMatrix(Shader.PropertyToID(name), value);
-        public Matrix4x4 GetMatrix(int nameID) => m_Props.GetMatrix(nameID);
-        public Matrix4x4 GetMatrix(string name) => GetMatrix(Shader.PropertyToID(name));
 
         public void SetTexture(int nameID, Texture value) => m_Props.Set(nameID, value);
         public void SetTexture(string name, Texture value) => SetTexture(Shader.PropertyToID(name), value);
@@ -95,21 +93,13 @@ namespace UnityEngine
         public void DisableKeyword(string keyword) => m_Keywords.Remove(keyword);
         public bool IsKeywordEnabled(string keyword) => m_Keywords.Contains(keyword);
 
-        public string[] shaderKeywords
-        {
-            get => m_Keywords.ToArray();
-            set
-            {
-                m_Keywords.Clear();
-                if (value != null) foreach (var k in value) EnableKeyword(k);
-            }
-        }
-
         public void CopyPropertiesFromMaterial(Material mat)
         {
             if (mat is null) throw new System.ArgumentNullException(nameof(mat));
             m_Props.CopyFrom(mat.m_Props);
-            shaderKeywords = mat.m_Keywords.ToArray();
+            var keywords = mat.m_Keywords.ToArray();
+            m_Keywords.Clear();
+            m_Keywords.AddRange(keywords);
         }
     }
 }

@@ -9,7 +9,6 @@ namespace UnityEngine
     {
         private static readonly List<RenderTexture> s_FreeTemporaries = new List<RenderTexture>();
         private static readonly HashSet<RenderTexture> s_UsedTemporaries = new HashSet<RenderTexture>(ReferenceEqualityComparer.Instance);
-        private bool m_Created;
 
         public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default) { }
 
@@ -35,10 +34,6 @@ namespace UnityEngine
         public RenderBuffer colorBuffer => new RenderBuffer(this, false);
         public RenderBuffer depthBuffer => new RenderBuffer(this, true);
 
-        public bool Create() => m_Created = true;
-        public void Release() => m_Created = false;
-        public bool IsCreated() => m_Created;
-
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer = 0, RenderTextureFormat format = RenderTextureFormat.Default)
         {
             RenderTexture rt = null;
@@ -54,7 +49,6 @@ namespace UnityEngine
                 }
             }
             rt ??= new RenderTexture(width, height, depthBuffer, format) { name = "TempBuffer" };
-            rt.Create();
             s_UsedTemporaries.Add(rt);
             return rt;
         }

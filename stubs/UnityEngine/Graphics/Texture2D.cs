@@ -63,15 +63,13 @@ namespace UnityEngine
         }
 
         // Only mip 0 is kept; other mip levels are accepted and ignored.
-        public void SetPixelData<T>(NativeArray<T> data, int mipLevel, int sourceDataStartIndex = 0) where T : struct
+        public void SetPixelData<T>(NativeArray<T> data, int mipLevel) where T : struct
         {
             if (typeof(T) != typeof(Color))
                 throw new NotSupportedException("Stand-in SetPixelData supports only Color, not " + typeof(T).Name);
-            var src = (Color[])(object)data.m_Buffer ?? throw new ObjectDisposedException("data");
-            if (sourceDataStartIndex < 0) throw new ArgumentOutOfRangeException(nameof(sourceDataStartIndex));
-            if (src.Length - sourceDataStartIndex < m_Pixels.Length) throw new ArgumentException("SetPixelData: not enough data provided");
-            if (mipLevel != 0 || (ReferenceEquals(src, m_Pixels) && sourceDataStartIndex == 0)) return;
-            Array.Copy(src, sourceDataStartIndex, m_Pixels, 0, m_Pixels.Length);
+            var src = (Color[])(object)data.m_Buffer;
+            if (mipLevel != 0 || ReferenceEquals(src, m_Pixels)) return;
+            Array.Copy(src, m_Pixels, m_Pixels.Length);
         }
 
         public void Apply() { }
