@@ -439,6 +439,8 @@ namespace Rentetor.Rendering
 					_blendCurrent = _blendTarget - _blendCurrent;
 				}
 				_targetState.Setup(cellsToDisplay, volumesToDisplay, elevationEnabled);
+				// The cached mask holds the old state, so the next frame redraws it.
+				_renderAtLeastOnce = true;
 			}
 		}
 

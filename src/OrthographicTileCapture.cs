@@ -96,6 +96,28 @@ namespace Rentetor.Rendering
             }
 
             CreateRT();
+
+            // Renders the preview once per view: base, then the factory's caster, receiver and
+            // performance views; each toggle switches the previous view off, the last toggle its own.
+            var targetTexture = _targetCamera.targetTexture;
+
+            _targetCamera.targetTexture = _captureBase;
+            _targetCamera.Render();
+
+            _factory.ToggleCasterView();
+            _targetCamera.targetTexture = _captureShadowVolumes;
+            _targetCamera.Render();
+
+            _factory.ToggleReceiverView();
+            _targetCamera.targetTexture = _captureReceiverVolumes;
+            _targetCamera.Render();
+
+            _factory.TogglePerformanceView();
+            _targetCamera.targetTexture = _capturePerformances;
+            _targetCamera.Render();
+            _factory.TogglePerformanceView();
+
+            _targetCamera.targetTexture = targetTexture;
         }
 
         /// <summary>

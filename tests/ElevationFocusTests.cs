@@ -43,8 +43,7 @@ namespace Rentetor.Rendering.Tests
             _scene.Elevation.SetComplexDisplayElevation(volumes, Cells(1), 0.25f);
             EngineLoop.Frame(0.02f);
 
-            var velocity = 0f;
-            Assert.Equal(Mathf.SmoothDamp(0f, 1f, ref velocity, 0.25f, float.MaxValue, 0.02f), Instance.GetFloat(ElevationFocusData._opacityID), 5);
+            Assert.Equal(0.011294f, Instance.GetFloat(ElevationFocusData._opacityID), 5);
             Assert.Equal(new[] { 5, 6, 1, 2 }, Graphics.blits.Where(b => b.Material?.name == "ElevationFocus").Select(b => b.Pass).TakeLast(4));
             var mask = Graphics.blits.Last(b => b.Material?.name == "ElevationFocus" && b.Pass == 5).Material;
             Assert.Equal((1f, 2f), (mask.GetFloat(ElevationFocusData._cellsCoordinatesQtyID), mask.GetFloat(ElevationFocusData._volumesCoordinatesQtyID)));
@@ -58,6 +57,11 @@ namespace Rentetor.Rendering.Tests
             for (var i = 0; i < 60; i++) EngineLoop.Frame(0.02f);
             Assert.Equal(1f, Instance.GetFloat(ElevationFocusData._opacityID));
             _scene.Elevation.DisableDisplayElevation(0.25f);
+            Graphics.blits.Clear();
+            EngineLoop.Frame(0.02f);
+            // The fade-out keeps drawing the shown cell while the opacity falls.
+            Assert.InRange(Instance.GetFloat(ElevationFocusData._opacityID), 0.5f, 0.999f);
+            Assert.All(Graphics.blits.Where(b => b.Pass is 5 or 7), b => Assert.Equal(1f, b.Material.GetFloat(ElevationFocusData._cellsCoordinatesQtyID)));
             for (var i = 0; i < 60; i++) EngineLoop.Frame(0.02f);
             Assert.Equal(0f, Instance.GetFloat(ElevationFocusData._opacityID));
             Assert.Equal(temporaries, RenderTexture.temporaryCount);
@@ -84,6 +88,8 @@ namespace Rentetor.Rendering.Tests
             Graphics.blits.Clear();
             EngineLoop.Frame(0.02f);
             Assert.Equal((20f, 10f), MasksDrawn());
+            // The still camera's cached mask is redrawn for the new state.
+            Assert.Equal(5, Graphics.blits.First(b => b.Pass is 5 or 7).Pass);
             while (pastHalf && Instance.GetFloat(ElevationFocusData._masksBlendID) > 0.5f) EngineLoop.Frame(0.02f);
             var blend = 1 - Instance.GetFloat(ElevationFocusData._masksBlendID);
 

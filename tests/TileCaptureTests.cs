@@ -17,12 +17,23 @@ public class TileCaptureTests : EngineTest
     private readonly Tilemap _preview;
     private readonly Transform _root;
     private readonly Vector3Int _cell = new Vector3Int(2, 1, 0);
+    private readonly Camera _camera;
+    private static readonly string[] Views = { "DEBUGSHOWCASTERS", "DEBUGSHOWRECEIVERS", "DEBUGPERFORMANCE" };
+
+    /// <summary>Notes the target texture and the debug views on at each render of its camera.</summary>
+    private sealed class RenderLog : MonoBehaviour
+    {
+        internal readonly List<(string target, string[] views)> Renders = new List<(string, string[])>();
+
+        private void OnPreRender() => Renders.Add((GetComponent<Camera>().targetTexture.name, Views.Where(Shader.IsKeywordEnabled).ToArray()));
+    }
 
     public TileCaptureTests()
     {
         _scene.LoadAssets();
-        var cam = Add<Camera>(Activate(Build("Capture camera")));
-        cam.targetTexture = new RenderTexture(256, 128, 0);
+        var cam = _camera = Add<Camera>(Activate(Build("Capture camera")));
+        cam.enabled = false;
+        cam.targetTexture = new RenderTexture(256, 128, 0) { name = "preview" };
         var go = Build("Capture");
         _preview = Add<Tilemap>(Activate(Build("Preview", go.transform)));
         Add<RoomTilemap>(_preview.gameObject);
@@ -40,17 +51,21 @@ public class TileCaptureTests : EngineTest
     }
 
     [Fact]
-    public void SetTileShowsTheTileAndCaptureFillsFourTemporariesOfTheCameraSize()
+    public void SetTileShowsTheTileAndCaptureRendersEachViewIntoItsTemporaryOfTheCameraSize()
     {
         _capture.SetTile(_scene.Wall);
         Assert.Same(_scene.Wall, _preview.GetTile(_cell));
 
+        var log = Add<RenderLog>(_camera.gameObject);
         var before = RenderTexture.temporaryCount;
         var filled = new List<RenderTexture>();
         _capture.Capture(filled);
         Assert.Equal(new[] { "capture Base", " capture casters", "capture Receiver", " capture performances" }, filled.Select(t => t.name));
         Assert.All(filled, t => Assert.Equal((256, 128), (t.width, t.height)));
         Assert.Equal((4, before + 4), (filled.Distinct().Count(), RenderTexture.temporaryCount));
+        Assert.Equal(filled.Select(t => t.name), log.Renders.Select(r => r.target));
+        Assert.Equal(new[] { "", Views[0], Views[1], Views[2] }, log.Renders.Select(r => string.Concat(r.views)));
+        Assert.Equal(("preview", 0), (_camera.targetTexture.name, Views.Count(Shader.IsKeywordEnabled)));
     }
 
     [Fact]

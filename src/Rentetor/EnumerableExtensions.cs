@@ -28,15 +28,15 @@ namespace Rentetor
         public static int SafeCount<T>(this List<T> list) => list?.Count ?? 0;
 
         /// <summary>
-        /// Makes target an element-wise copy of source (empty for a null source), creating it when
-        /// it is null. Returns target, so a null field can be assigned the result.
+        /// Makes target an element-wise copy of source, creating it when it is null; a null source
+        /// leaves target as it is. Returns target, so a null field can be assigned the result.
         /// </summary>
         public static List<T> Synchronize<T>(this List<T> target, List<T> source)
         {
             target ??= new List<T>(source.SafeCount());
-            if (ReferenceEquals(target, source)) return target;
+            if (source == null) return target;
             target.Clear();
-            if (source != null) target.AddRange(source);
+            target.AddRange(source);
             return target;
         }
     }
