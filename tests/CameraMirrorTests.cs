@@ -41,9 +41,22 @@ public class CameraMirrorTests : EngineTest
         Frames(1);
         Assert.Equal((9f, 32), (cam.orthographicSize, pixel.assetsPPU));
 
+        // A source without PixelPerfectCamera switches the mirror's off.
+        mirror.Value = Add<Camera>(Activate(Build("Plain source")));
+        Frames(1);
+        Assert.Equal((true, false, 32), (cam.enabled, pixel.enabled, pixel.assetsPPU));
+
         mirror.Value = null;
         Assert.False(cam.enabled);
         Assert.Empty(LogsOf(LogType.Exception));
+    }
+
+    [Fact]
+    public void AMirrorLoadedWithoutSourceIsDisabled()
+    {
+        var mirror = Add<CameraTargetCamera>(Build("Mirror"));
+        Activate(mirror.gameObject);
+        Assert.False(mirror.GetComponent<Camera>().enabled);
     }
 
     [Theory]

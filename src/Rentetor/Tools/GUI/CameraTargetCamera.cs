@@ -35,14 +35,13 @@ namespace Rentetor.Tools.GUI
         /// </summary>
         protected override void UpdateTarget( Camera value )
 		{
+            // _camera is cached first, so a null source disables it too.
+            if ( !TryGetComponent( out _camera )) return;
             if ( value.IsNull() )
             {
                 _camera.Safe().SafeSetEnabled( false );
                 return;
             }
-            // _camera is cached here, so CopyCamera and FillDrivenProperty do nothing until a
-            // non-null source has been set once.
-            if ( !TryGetComponent( out _camera )) return;
 
             _camera.SafeSetEnabled( value.enabled );
 
@@ -127,13 +126,14 @@ namespace Rentetor.Tools.GUI
                 _camera.orthographicSize = source.orthographicSize;
                 _camera.pixelRect = source.pixelRect;
             }
-            // _pixelCamera being non-null does not guarantee _pixelCameraSource is set. A
-            // PixelPerfectCamera found on this object is used even when the source has none.
+            // A PixelPerfectCamera found on this object is switched off, and nothing is copied to
+            // it, when the source has none.
             if ( _copyPixelPerfect && _pixelCamera.IsNotNull())
             {
                 // The pixel-perfect component follows whether the source is active and enabled,
                 // not the source camera's own enabled flag.
-                _pixelCamera.SafeSetEnabled( source.IsActiveAndEnabled());
+                _pixelCamera.SafeSetEnabled( source.IsActiveAndEnabled() && _pixelCameraSource.IsNotNull());
+                if ( _pixelCameraSource.IsNull() ) return;
                 _pixelCamera.refResolutionX = _pixelCameraSource.refResolutionX;
                 _pixelCamera.refResolutionY = _pixelCameraSource.refResolutionY;
                 _pixelCamera.pixelSnapping = _pixelCameraSource.pixelSnapping;
