@@ -147,6 +147,11 @@ namespace Rentetor.Rendering
 
         private void Update()
         {
+            // The debug arrow follows its two points through the debug camera.
+            if (_enableDebugArrow)
+            {
+                DisplayArrow(_pointA.position, _pointB.position, _debugCam);
+            }
         }
 
         /// <summary>

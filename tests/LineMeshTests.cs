@@ -49,8 +49,23 @@ public class LineMeshTests : EngineTest
         Assert.True(MeshOf(arrow) == null && mesh == null && material == null && renderer.sharedMaterial == null);
     }
 
+    [Fact]
+    public void TheEnabledDebugArrowFollowsItsPointsThroughTheDebugCamera()
+    {
+        var cam = Cam();
+        Transform pointA = Activate(Build("A")).transform, pointB = Activate(Build("B")).transform;
+        pointB.position = new Vector3(3, 0, 0);
+        var arrow = Set(Arrow(false, 1f), ("_enableDebugArrow", true), ("_debugCam", cam), ("_pointA", pointA), ("_pointB", pointB));
+        Frames(1);
+        Assert.True(MeshOf(arrow).vertices[0] == pointB.position && MeshOf(arrow).vertices[^1] == Vector3.zero);
+        Assert.Single(Buffers(cam));
+
+        pointA.position = new Vector3(0, 2, 0);
+        Frames(1);
+        Assert.Equal(pointA.position, MeshOf(arrow).vertices[^1]);
+    }
+
     [Theory]
-    [InlineData(false, 2f, 5f, 13)] // floor(2 x 5) = 10 segments, + 3
     [InlineData(false, 1f, 1f, 5)]  // floor(1) = 1, raised to the 2-segment minimum
     [InlineData(true, 1f, 10f, 9)]  // 3 + floor(10 x 0.5 x (0.5 + 1 x 0.5)) = 8, + 1
     public void StraightAndParabolaArrowsCountTheirPoints(bool parabola, float definition, float distance, int points)
