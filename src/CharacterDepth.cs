@@ -551,7 +551,7 @@ namespace Rentetor.Rendering
         }
         private void UpdateCasterVolumes(SCellPosition cell)
         {
-            if (_shadowCaster.IsNull() || _shadowFactory.IsNull() || _castShadow is false)
+            if (OrthographicShadowFactory.EnableShadows is false || _shadowCaster.IsNull() || _shadowFactory.IsNull() || _castShadow is false)
             {
                 ClearShadowCaster();
                 return;

@@ -231,6 +231,8 @@ namespace Rentetor.Rendering
 				// The current biome colour is applied at creation, because SetShadowColor only
 				// reaches instances that already exist.
 				casterInstance.SetColor(ShadowColorID, _ShadowColor);
+				// The textured shadows already registered are applied the same way.
+				UpdateTexturedShadows();
 				return casterInstance;
 			}
 			return null;

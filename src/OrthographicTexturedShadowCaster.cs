@@ -82,8 +82,8 @@ namespace Rentetor.Rendering
         void Disable()
         {
             _factory.Safe()?.RemoveTexturedShadow(ShadowVolume);
-            // ShadowVolume above always creates a volume, so _shadowVolume is non-null here.
-            _shadowVolume.Dispose();
+            // Without a factory the getter above is skipped, so _shadowVolume may still be null.
+            _shadowVolume?.Dispose();
             _shadowVolume = null;
         }
 

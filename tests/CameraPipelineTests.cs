@@ -106,6 +106,22 @@ namespace Rentetor.Rendering.Tests
             Near(new Vector4(-1f / zoom, 0, 0, 0), Shader.GetGlobalVector(CameraMovementID));
         }
 
+        [Fact]
+        public void AZoomAlreadySetWhenTheCameraIsEnabledIsUsedFromTheFirstFrame()
+        {
+            var scene = new DemoScene();
+            scene.LoadAssets();
+            scene.Zoom.Value = 2.5f;
+            scene.LoadMainCamera();
+            Graphics.blits.Clear();
+            Frames(1);
+
+            var merger = Graphics.blits.Single(b => b.Material?.name == "Merger (Factory Instance)").Material;
+            Assert.True(merger.IsKeywordEnabled("COPYANDOFFSET"));
+            // From the origin to (2, 1, -10), divided by the zoom.
+            Near(new Vector4(-0.8f, -0.4f, 4, 0), Shader.GetGlobalVector(CameraMovementID));
+        }
+
         [Theory]
         [InlineData(true)]
         [InlineData(false)]

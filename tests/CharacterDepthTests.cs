@@ -170,7 +170,7 @@ namespace Rentetor.Rendering.Tests
         [InlineData("_useVolume", false, false)]
         [InlineData("_receiveShadow", false, true)]
         [InlineData("_castShadow", true, false)]
-        [InlineData(nameof(EnableShadows), false, true)]
+        [InlineData(nameof(EnableShadows), false, false)]
         public void TurningAVolumeSwitchOffClearsItsRegistrations(string switchName, bool receives, bool casts)
         {
             var character = Character(1);

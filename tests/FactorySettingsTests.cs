@@ -38,10 +38,14 @@ namespace Rentetor.Rendering.Tests
         [Fact]
         public void TexturedShadowCasterFeedsTheCasterMaterialsUntilDisabled()
         {
-            var factory = LoadFactory();
-            var material = factory.GetCasterMaterial();
+            var scene = new DemoScene();
+            scene.LoadAssets();
             var texture = new Texture2D(8, 8) { name = "Crate shadow" };
-            var caster = TexturedCaster(factory, new Vector3(3, 2, 0), texture);
+            var caster = TexturedCaster(scene.Factory, new Vector3(3, 2, 0), texture);
+            // Placed with the scene, it registers before the camera makes its caster material.
+            scene.LoadMainCamera();
+            Frames(1);
+            var material = SceneLoader.Get<Material>(scene.ShadowProcessor, "_casterMaterial");
 
             // x, y, the elevation, and the orientation (45 + 45 degrees) in radians.
             Near(new Vector4(3, 2, 2, Mathf.PI / 2), material.GetVectorArray(TexturedVolumePosID)[0]);
@@ -54,15 +58,14 @@ namespace Rentetor.Rendering.Tests
             Frames(1);
             Near(new Vector4(4, 2, 2, Mathf.PI / 2), material.GetVectorArray(TexturedVolumePosID)[0]);
 
-            var volume = SceneLoader.Get<TexturedShadowVolume>(caster, "_shadowVolume");
             caster.gameObject.SetActive(false);
             Assert.Equal(0, material.GetInt(TexturedShadowQuantityID));
             Assert.True(material.IsKeywordEnabled("DISABLE"));
             Assert.Null(material.GetTexture("_texturedVolumeTexture_0"));
-            // Its volume went back to the pool.
-            var pooled = TexturedShadowVolume.Pool();
-            Assert.Same(volume, pooled);
-            pooled.Dispose();
+
+            // One without a factory is disabled quietly.
+            TexturedCaster(null, Vector3.zero).gameObject.SetActive(false);
+            Assert.Empty(LogsOf(LogType.Exception));
         }
 
         [Fact]

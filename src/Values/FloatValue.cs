@@ -24,11 +24,16 @@ namespace Values
         }
 
         /// <summary>
-        /// Registers or unregisters a callback; pass the same delegate instance for both.
+        /// Registers or unregisters a callback; pass the same delegate instance for both. A callback
+        /// is called once when it registers, so every listener starts from the current value.
         /// </summary>
         public void Listen(UnityEngine.Object listener, Action callback, bool toggle)
         {
-            if (toggle) _onValueChange += callback;
+            if (toggle)
+            {
+                _onValueChange += callback;
+                callback();
+            }
             else _onValueChange -= callback;
         }
     }
