@@ -116,7 +116,8 @@ namespace Example
             tilemap.SetTile(new Vector3Int(2, 0, 0), Floor);
             tilemap.SetTile(new Vector3Int(3, 0, 0), Crate);
             Room = Add<RoomTilemap>(tilemapObject);
-            TilemapRenderer = Add<TilemapRenderer>(tilemapObject, ("_material", Factory.DefaultMaterial));
+            TilemapRenderer = Add<TilemapRenderer>(tilemapObject);
+            TilemapRenderer.sharedMaterial = Factory.DefaultMaterial;
             TilemapShadow = Add<OrthographicTilemapShadow>(tilemapObject, ("_tilemap", Room), ("_renderer", TilemapRenderer), ("_factory", Factory),
                 ("_receiver", Receiver), ("_caster", Caster), ("_castShadow", true), ("_receiveShadow", true));
             Activate(gridObject);

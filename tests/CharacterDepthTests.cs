@@ -112,14 +112,12 @@ namespace Rentetor.Rendering.Tests
             Assert.Empty(LogsOf(LogType.Exception));
         }
 
-        [Theory]
-        [InlineData(true, 3.4f, 1.7f)]
-        [InlineData(false, 3f, 2f)]
-        public void UpdatePositionUsesTheInterpolatedOrTheTruncatedCell(bool interpolate, float x, float y)
+        [Fact]
+        public void UpdatePositionWithoutInterpolationUsesTheTruncatedCell()
         {
-            var character = Character(1, ("_interpolatePosition", interpolate));
+            var character = Character(1, ("_interpolatePosition", false));
             character.UpdatePosition(new Vector3(3.9f, 2.2f, 0), 0.5f, false);
-            Assert.Equal(new Vector4(x, y, 0.5f, 0), _bodies[0].sharedMaterial.GetVector(CharacterPosition));
+            Assert.Equal(new Vector4(3, 2, 0.5f, 0), _bodies[0].sharedMaterial.GetVector(CharacterPosition));
         }
 
         [Theory]

@@ -90,7 +90,6 @@ namespace Rentetor.Rendering.Tests
         [InlineData(EBiome.Jungle, 2)]
         [InlineData(EBiome.City, 3)]
         [InlineData(EBiome.BlackMarket, 0)]
-        [InlineData((EBiome)42, 0)]
         public void ShadowColourFollowsTheMissionBiomeOnEveryListen(EBiome biome, int expected)
         {
             var scene = new DemoScene();

@@ -48,7 +48,8 @@ namespace Rentetor.Rendering.Tests
                 tilemap.SetTransformMatrix(new Vector3Int(x, 0, 0), Matrix4x4.Scale(scale));
             }
             var room = Add<RoomTilemap>(go);
-            var renderer = Add<TilemapRenderer>(go, ("_material", scene.Factory.DefaultMaterial));
+            var renderer = Add<TilemapRenderer>(go);
+            renderer.sharedMaterial = scene.Factory.DefaultMaterial;
             var shadow = Add<OrthographicTilemapShadow>(go, ("_tilemap", room), ("_renderer", renderer), ("_factory", scene.Factory),
                 ("_receiver", scene.Receiver), ("_caster", scene.Caster), ("_castShadow", true), ("_receiveShadow", true));
             Activate(grid);

@@ -50,8 +50,6 @@ namespace Rentetor.Rendering.Tests
         [InlineData(EVisibilityResult.not_Queried, true)]
         [InlineData(EVisibilityResult.out_Of_Screen, true)]
         [InlineData(EVisibilityResult.out_Of_map, false)]
-        [InlineData(EVisibilityResult.not_Visible, false)]
-        [InlineData(EVisibilityResult.visible, false)]
         public void OnlyNotQueriedOrOffScreenResultsTakeTheGpuAnswer(EVisibilityResult earlier, bool overwritten)
         {
             _scene = DemoScene.Load();

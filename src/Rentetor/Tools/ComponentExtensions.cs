@@ -25,7 +25,6 @@ namespace Rentetor.Tools
         /// </summary>
         public static void ClearChildren(this Transform transform)
         {
-            if (transform == null) return;
             for (var i = transform.childCount - 1; i >= 0; i--)
             {
                 Object.Destroy(transform.GetChild(i).gameObject);

@@ -47,23 +47,18 @@ namespace Rentetor.Tools
             }
         }
 
-        /// <summary>
-        /// Null pairs and pairs with a null key are skipped.
-        /// </summary>
         public void OnAfterDeserialize()
         {
             Clear();
             if (_pairs == null) return;
             foreach (var pair in _pairs)
             {
-                if (pair == null || pair.Key == null) continue;
                 this[pair.Key] = pair.Value;
             }
         }
 
         private void AddAll(IEnumerable<(TKey, TValue)> enumerable)
         {
-            if (enumerable == null) throw new ArgumentNullException(nameof(enumerable));
             foreach (var (key, value) in enumerable)
             {
                 this[key] = value;

@@ -19,7 +19,6 @@ namespace Rentetor.Tools
 
         public static void Free(T item)
         {
-            if (item == null) return;
             item.ResetElement();
             _pool.Push(item);
         }
