@@ -8,7 +8,6 @@ namespace Unity.Collections
 
         internal NativeArray(T[] buffer) => m_Buffer = buffer;
 
-        public int Length => m_Buffer.Length;
 
         public T this[int index]
         {

@@ -47,7 +47,6 @@ namespace UnityEngine
 
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)original.CloneObject(parent);
 
-        public static Object Instantiate(Object original) => original.CloneObject(null);
 
         internal virtual Object CloneObject(Transform parent)
         {

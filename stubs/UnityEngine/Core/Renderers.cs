@@ -59,8 +59,6 @@ namespace UnityEngine
     {
         public Sprite sprite { get; set; }
         public bool flipX { get; set; }
-        public bool flipY { get; set; }
-        public Color color { get; set; } = Color.white;
     }
 
     public class MeshRenderer : Renderer { }

@@ -49,17 +49,12 @@ namespace UnityEngine
         public static void LogWarning(object message, Object context) => Application.Write(LogType.Warning, Text(message, context), "");
         public static void LogError(object message) => Application.Write(LogType.Error, $"{message}", "");
         public static void LogError(object message, Object context) => Application.Write(LogType.Error, Text(message, context), "");
-        public static void LogException(Exception exception) => LogException(exception, null);
         public static void LogException(Exception exception, Object context) => Application.Write(LogType.Exception, Text($"{exception.GetType().Name}: {exception.Message}", context), exception.StackTrace ?? "");
     }
 
     public struct LayerMask
     {
         private static Dictionary<string, int> _layers;
-
-        public int value { get; set; }
-
-        public static implicit operator int(LayerMask mask) => mask.value;
 
         /// <summary>The engine's built-in layers and the project's own from ProjectSettings/Layers.txt
         /// ("index: name" lines); an unknown name gives -1.</summary>

@@ -57,7 +57,6 @@ namespace UnityEngine.Tilemaps
     public class Tile : TileBase
     {
         public Sprite sprite;
-        public Color color = Color.white;
     }
 
     public sealed class Tilemap : GridLayout

@@ -5,7 +5,7 @@ using System.Runtime.InteropServices;
 
 namespace UnityEngine
 {
-    public class ComputeBuffer : IDisposable
+    public class ComputeBuffer
     {
         private byte[] m_Data;
 
@@ -14,19 +14,16 @@ namespace UnityEngine
             if (count <= 0) throw new ArgumentException("ComputeBuffer count must be greater than 0", nameof(count));
             if (stride <= 0) throw new ArgumentException("ComputeBuffer stride must be greater than 0", nameof(stride));
             this.count = count;
-            this.stride = stride;
             m_Data = new byte[(long)count * stride];
         }
 
         public int count { get; }
-        public int stride { get; }
         public bool IsValid() => m_Data != null;
 
         public void SetData(Array data) => Transfer(data, toBuffer: true);
         public void GetData(Array data) => Transfer(data, toBuffer: false);
 
         public void Release() => m_Data = null;
-        public void Dispose() => Release();
 
         private void Transfer(Array data, bool toBuffer)
         {

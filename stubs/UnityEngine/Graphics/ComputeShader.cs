@@ -36,11 +36,7 @@ namespace UnityEngine
 
         // Stand-in extras: read back what was bound or set (missing -> null / 0 / zero).
         public ComputeBuffer GetBuffer(int kernelIndex, int nameID) => m_Buffers.TryGetValue((kernelIndex, nameID), out var b) ? b : null;
-        public Texture GetTexture(int kernelIndex, int nameID) => m_Textures.TryGetValue((kernelIndex, nameID), out var t) ? t : null;
 
-        public float GetFloat(int nameID) => m_Values.TryGetValue(nameID, out var v) ? v switch { float f => f, int i => i, _ => 0f } : 0f;
-        public int GetInt(int nameID) => m_Values.TryGetValue(nameID, out var v) ? v switch { int i => i, float f => (int)f, _ => 0 } : 0;
-        public Vector4 GetVector(int nameID) => m_Values.TryGetValue(nameID, out var v) && v is Vector4 vec ? vec : default;
         public Vector4[] GetVectorArray(int nameID) => m_Values.TryGetValue(nameID, out var v) && v is Vector4[] a ? (Vector4[])a.Clone() : null;
     }
 }

@@ -37,25 +37,19 @@ namespace UnityEngine
         public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
 
         public void SetInt(int nameID, int value) => m_Props.Set(nameID, (float)value);
-        public void SetInt(string name, int value) => SetInt(Shader.PropertyToID(name), value);
         public int GetInt(int nameID) => (int)m_Props.GetFloat(nameID);
-        public int GetInt(string name) => GetInt(Shader.PropertyToID(name));
 
         public void SetColor(int nameID, Color value) => m_Props.Set(nameID, value);
-        public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
         public Color GetColor(int nameID) => m_Props.GetColor(nameID);
         public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
 
         public void SetVector(int nameID, Vector4 value) => m_Props.Set(nameID, value);
-        public void SetVector(string name, Vector4 value) => SetVector(Shader.PropertyToID(name), value);
         public Vector4 GetVector(int nameID) => m_Props.GetVector(nameID);
         public Vector4 GetVector(string name) => GetVector(Shader.PropertyToID(name));
 
         public void SetMatrix(int nameID, Matrix4x4 value) => m_Props.Set(nameID, value);
-        public void SetMatrix(string name, Matrix4x4 value) => SetMatrix(Shader.PropertyToID(name), value);
 
         public void SetTexture(int nameID, Texture value) => m_Props.Set(nameID, value);
-        public void SetTexture(string name, Texture value) => SetTexture(Shader.PropertyToID(name), value);
         public Texture GetTexture(int nameID) => m_Props.GetTexture(nameID);
         public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
 
@@ -64,7 +58,6 @@ namespace UnityEngine
             if (values == null) throw new System.ArgumentNullException(nameof(values));
             m_Props.Set(nameID, (float[])values.Clone());
         }
-        public void SetFloatArray(string name, float[] values) => SetFloatArray(Shader.PropertyToID(name), values);
         public float[] GetFloatArray(int nameID) => m_Props.GetFloatArray(nameID);
 
         public void SetVectorArray(int nameID, Vector4[] values)
@@ -78,13 +71,10 @@ namespace UnityEngine
             if (values == null) throw new System.ArgumentNullException(nameof(values));
             m_Props.Set(nameID, values.ToArray());
         }
-        public void SetVectorArray(string name, List<Vector4> values) => SetVectorArray(Shader.PropertyToID(name), values);
         public Vector4[] GetVectorArray(int nameID) => m_Props.GetVectorArray(nameID);
-        public Vector4[] GetVectorArray(string name) => GetVectorArray(Shader.PropertyToID(name));
 
         // No shader source to inspect: a property "exists" once a value was set on this material.
         public bool HasProperty(int nameID) => m_Props.Has(nameID);
-        public bool HasProperty(string name) => HasProperty(Shader.PropertyToID(name));
 
         public void EnableKeyword(string keyword)
         {

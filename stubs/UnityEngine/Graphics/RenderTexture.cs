@@ -21,8 +21,6 @@ namespace UnityEngine
             wrapMode = TextureWrapMode.Clamp;
         }
 
-        public override int width { get => m_Width; set => m_Width = value; }
-        public override int height { get => m_Height; set => m_Height = value; }
         public int depth { get; set; }
         public RenderTextureFormat format { get; set; }
 

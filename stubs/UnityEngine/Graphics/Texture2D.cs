@@ -73,7 +73,6 @@ namespace UnityEngine
         }
 
         public void Apply() { }
-        public void Apply(bool updateMipmaps) { }
 
         public bool Reinitialize(int width, int height)
         {

@@ -1,5 +1,4 @@
 // Stand-in for UnityEngine.Rendering.CommandBuffer (the Unity engine is not rebuilt here): stores the commands it is given, never executes them.
-using System;
 using System.Collections.Generic;
 
 namespace UnityEngine.Rendering
@@ -7,7 +6,7 @@ namespace UnityEngine.Rendering
     public enum CameraEvent { BeforeImageEffects = 18, AfterImageEffects = 19 }
     public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
 
-    public class CommandBuffer : IDisposable
+    public class CommandBuffer
     {
         // Stand-in extra: one stored command: the method name and its arguments (materials are kept by reference, as Unity reads them at execution).
         public sealed record Command(string Name, object[] Args);
@@ -21,9 +20,7 @@ namespace UnityEngine.Rendering
 
         private void Add(string method, params object[] args) => commands.Add(new Command(method, args));
 
-        public void Clear() => commands.Clear();
         public void Release() => commands.Clear();
-        public void Dispose() => Release();
 
         public void GetTemporaryRT(int nameID, int width, int height, int depthBuffer, FilterMode filter, RenderTextureFormat format) =>
             Add(nameof(GetTemporaryRT), nameID, width, height, depthBuffer, filter, format);
