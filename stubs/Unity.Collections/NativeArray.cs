@@ -8,7 +8,6 @@ namespace Unity.Collections
 
         internal NativeArray(T[] buffer) => m_Buffer = buffer;
 
-
         public T this[int index]
         {
             get => m_Buffer[index];

@@ -165,8 +165,6 @@ namespace UnityEngine
             return coroutine;
         }
 
-        internal static void StopCoroutine(Coroutine coroutine) => _coroutines.Remove(coroutine);
-
         internal static void StopCoroutines(Component owner) => _coroutines.RemoveAll(c => ReferenceEquals(c.owner, owner));
 
         /// <summary>Runs the routine to its next wait: `yield return null` waits a frame, a yielded IEnumerator runs nested to its end.</summary>

@@ -47,7 +47,6 @@ namespace UnityEngine
 
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)original.CloneObject(parent);
 
-
         internal virtual Object CloneObject(Transform parent)
         {
             // A copy constructor (Material has one) makes a true copy; other assets are copied field by field.

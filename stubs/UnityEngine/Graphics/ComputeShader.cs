@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.ComputeShader (the Unity engine is not rebuilt here): records kernels, bindings, values and dispatches; runs nothing.
+// Stand-in for UnityEngine.ComputeShader (the Unity engine is not rebuilt here): records kernels, buffer bindings, values and dispatches; runs nothing.
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -7,7 +7,6 @@ namespace UnityEngine
     {
         private readonly Dictionary<string, int> m_Kernels = new Dictionary<string, int>();
         private readonly Dictionary<(int, int), ComputeBuffer> m_Buffers = new Dictionary<(int, int), ComputeBuffer>();
-        private readonly Dictionary<(int, int), Texture> m_Textures = new Dictionary<(int, int), Texture>();
         private readonly Dictionary<int, object> m_Values = new Dictionary<int, object>();
 
         // Stand-in extra: every Dispatch in call order.
@@ -24,7 +23,8 @@ namespace UnityEngine
         }
 
         public void SetBuffer(int kernelIndex, int nameID, ComputeBuffer buffer) => m_Buffers[(kernelIndex, nameID)] = buffer;
-        public void SetTexture(int kernelIndex, int nameID, Texture texture) => m_Textures[(kernelIndex, nameID)] = texture;
+        // Plain: nothing reads a texture binding back.
+        public void SetTexture(int kernelIndex, int nameID, Texture texture) { }
         public void SetFloat(int nameID, float val) => m_Values[nameID] = val;
         public void SetInt(int nameID, int val) => m_Values[nameID] = val;
         public void SetVector(int nameID, Vector4 val) => m_Values[nameID] = val;
