@@ -253,9 +253,9 @@ namespace Rentetor.Rendering
                 Graphics.Blit(renderTargetA, renderTargetB, SeeThrouhBlurMaterial, 1);
                 Graphics.Blit(renderTargetB, renderTargetA, SeeThroughCellMaterial, 1);
 
-                // B is released after each update; the field still references it, so the next
-                // access does not allocate a new one.
+                // B is given back after each update; the next update takes a temporary again.
                 RenderTexture.ReleaseTemporary(renderTargetB);
+                _seeThroughTargetB = null;
             }
         }
 

@@ -94,6 +94,11 @@ namespace Rentetor.Rendering.Tests
             Frames(4);
             Assert.Equal(new[] { false, false, true, true }, _probe.Seen.TakeLast(4).Select(s => s.keyword));
             Assert.Equal(temporaries + 1, RenderTexture.temporaryCount); // target A kept, B given back after each update
+            var other = RenderTexture.GetTemporary(640, 360, 24, RenderTextureFormat.DefaultHDR); // other rendering takes the free B
+            Graphics.blits.Clear();
+            Frames(1);
+            Assert.DoesNotContain(Graphics.blits, b => b.Destination == other);
+            RenderTexture.ReleaseTemporary(other);
 
             _scene.Visibility.RevealSeeTroughCells(new Vector3[0], new Vector3[0]);
             Graphics.blits.Clear();
