@@ -49,9 +49,9 @@ namespace Rentetor.Rendering
         }
 
         /// <summary>
-        /// Registers in Start and unregisters in OnDisable, so re-enabling does not register again.
+        /// Registers in OnEnable and unregisters in OnDisable, so re-enabling registers again.
         /// </summary>
-        private void Start()
+        private void OnEnable()
         {
             UpdateMaterial();
             RegisterLightData();

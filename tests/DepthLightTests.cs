@@ -10,8 +10,12 @@ public class DepthLightTests : EngineTest
 {
     private readonly DepthLightManager _manager = Asset<DepthLightManager>("Lights");
 
-    private static DepthLight Light(DepthLightManager manager) => Add<DepthLight>(Activate(Build("Light")),
-        ("_depthMaterialManager", manager), ("_lightMaterial", DemoScene.Mat("Light")), ("_depth", 3f));
+    private static DepthLight Light(DepthLightManager manager)
+    {
+        var light = Add<DepthLight>(Build("Light"), ("_depthMaterialManager", manager), ("_lightMaterial", DemoScene.Mat("Light")), ("_depth", 3f));
+        Activate(light.gameObject);
+        return light;
+    }
 
     private static Camera Cam() => Add<Camera>(Activate(Build("Camera")));
 
@@ -43,6 +47,11 @@ public class DepthLightTests : EngineTest
         Assert.True(copy == null);
         renderer.DisableLights();
         Assert.Empty(Buffers(cam));
+
+        // Enabling it again registers it again with a fresh copy.
+        light.enabled = true;
+        Assert.Equal(new[] { light }, _manager.GetLights());
+        Assert.Equal(3f, light.GetMaterial.GetFloat("_depth"));
         Assert.Empty(LogsOf(LogType.Exception));
     }
 
