@@ -8,7 +8,8 @@ public class FogPostEffect : MonoBehaviour {
     [SerializeField] private Material _fogMaterial;
 
     private void OnRenderImage(RenderTexture source, RenderTexture destination) {
-        // A null _fogMaterial makes Blit copy the image without fog.
-        Graphics.Blit(source, destination, _fogMaterial);
+        // A null _fogMaterial copies the image without fog.
+        if (_fogMaterial == null) Graphics.Blit(source, destination);
+        else Graphics.Blit(source, destination, _fogMaterial);
     }
 }

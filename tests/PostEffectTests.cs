@@ -23,6 +23,12 @@ public class PostEffectTests : EngineTest
         var blit = Assert.Single(Graphics.blits);
         Assert.Equal((320, 180, cam.targetTexture), (blit.Source.width, blit.Source.height, blit.Destination));
         Assert.Equal(("Fog", 0.5f), (blit.Material.name, blit.Material.GetFloat("_density")));
+
+        // With no material the image is copied without fog.
+        Set(go.GetComponent<FogPostEffect>(), ("_fogMaterial", null));
+        Frames(1);
+        Assert.Equal((cam.targetTexture, null), (Graphics.blits[^1].Destination, Graphics.blits[^1].Material));
+        Assert.Empty(LogsOf(LogType.Exception));
     }
 
     [Theory]
