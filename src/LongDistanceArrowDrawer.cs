@@ -283,7 +283,7 @@ namespace Rentetor.Rendering
 
         /// <summary>
         /// Builds a line strip: indices pair each vertex with the next, e.g. 4 vertices give
-        /// 0,1,1,2,2,3,3.
+        /// 0,1,1,2,2,3.
         /// </summary>
         private Mesh GenerateArrowMesh(Vector4[] vertices)
         {
@@ -299,9 +299,9 @@ namespace Rentetor.Rendering
             Vector2[] targetUV2 = new Vector2[count];
             Vector4[] targetTangent = new Vector4[count];
             Color[] targetColor = new Color[count];
-            int[] targetIndices = new int[(count) * 2 - 1];
+            int[] targetIndices = new int[(count) * 2 - 2];
 
-            for(int i = 0; i < count * 2; i+=2)
+            for(int i = 0; i < count * 2 - 2; i+=2)
             {
                 targetIndices[i] = i/2;
                 if(i < (count * 2) - 2)

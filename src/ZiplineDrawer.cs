@@ -76,8 +76,8 @@ namespace Rentetor.Rendering
             // Vertex count grows with length and sag; e.g. definition 1, distance 10, bend 1 gives
             // floor(10 + 1.5) = 11.
             var vertexcount = Mathf.FloorToInt( _ziplineDefinition * Vector4.Distance( curveStart, curveEnd ) + Mathf.Abs( _bendHeight ) * _ziplineDefinition * 1.5f );
-            // At least definition vertices; with fewer than two the step below divides by zero.
-            vertexcount = Mathf.Max( vertexcount, ( int )_ziplineDefinition );
+            // At least definition vertices and never fewer than two, which the step below divides by.
+            vertexcount = Mathf.Max( vertexcount, Mathf.Max( ( int )_ziplineDefinition, 2 ) );
 
             var vertices = new Vector4[ vertexcount ];
 
@@ -136,10 +136,10 @@ namespace Rentetor.Rendering
             Color[] colors = new Color[ vertexCount ];
 
             // Pairs of consecutive vertices form line segments; e.g. 4 vertices give indices
-            // 0,1,1,2,2,3,3.
-            int[] indices = new int[ vertexCount * 2 - 1 ];
+            // 0,1,1,2,2,3.
+            int[] indices = new int[ vertexCount * 2 - 2 ];
 
-            for( int i = 0; i < vertexCount * 2; i += 2 )
+            for( int i = 0; i < vertexCount * 2 - 2; i += 2 )
             {
                 indices[ i ] = i / 2;
                 if( i < vertexCount * 2 - 2 )

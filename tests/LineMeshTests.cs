@@ -29,7 +29,7 @@ public class LineMeshTests : EngineTest
         var mesh = MeshOf(arrow);
         Assert.Equal(new Vector3[] { new(2, 0, 0), new(2, 0.5f, 0), new(1.5f, 1, 0), new(1, 1, 0), new(0.5f, 1, 0), new(0, 0.5f, 0), new(0, 0, 0) }, mesh.vertices);
         Assert.Equal(MeshTopology.Lines, mesh.GetTopology(0));
-        Assert.Equal(new[] { 0, 1, 1, 2, 2, 3, 3, 4, 4, 5, 5, 6, 6 }, mesh.GetIndices(0));
+        Assert.Equal(new[] { 0, 1, 1, 2, 2, 3, 3, 4, 4, 5, 5, 6 }, mesh.GetIndices(0));
         Assert.Equal(new[] { Color.white }.Concat(Enumerable.Repeat(new Color(0, 0, 0, 1), 6)), mesh.colors);
         Vector3 r = new Vector3(1, 0, 0), up = Vector3.up;
         Assert.Equal(new[] { r, r, up, up, up, -r, -r }, mesh.normals);
@@ -75,7 +75,7 @@ public class LineMeshTests : EngineTest
         arrow.DisplayArrow(Vector4.zero, end, Cam());
 
         var vertices = MeshOf(arrow).vertices;
-        Assert.Equal((points, points * 2 - 1), (vertices.Length, MeshOf(arrow).GetIndices(0).Length));
+        Assert.Equal((points, points * 2 - 2), (vertices.Length, MeshOf(arrow).GetIndices(0).Length));
         Assert.True(vertices[0] == (Vector3)end && vertices[points - 1] == Vector3.zero);
     }
 
@@ -118,7 +118,7 @@ public class LineMeshTests : EngineTest
         var mesh = MeshOf(zipline);
         var v = mesh.vertices;
         Assert.Equal((11, new Vector3(10, 0, 0), new Vector3(5, 1, 0), Vector3.zero), (v.Length, v[0], v[5], v[10]));
-        Assert.Equal(Enumerable.Range(0, 21).Select(i => (i + 1) / 2), mesh.GetIndices(0));
+        Assert.Equal(Enumerable.Range(0, 20).Select(i => (i + 1) / 2), mesh.GetIndices(0));
         var material = zipline.GetComponent<MeshRenderer>().sharedMaterial;
         Assert.Same(zipline.ZiplineMaterial, material);
         zipline.gameObject.SetActive(false);
@@ -128,6 +128,7 @@ public class LineMeshTests : EngineTest
     [Theory]
     [InlineData(2f, 3f, -1f, 9)]  // floor(2 x 3 + |-1| x 2 x 1.5): a sag counts by its size
     [InlineData(3f, 0.2f, 0f, 3)] // floor(0.6) = 0, raised to the definition
+    [InlineData(1f, 0.5f, 0f, 2)] // floor(0.5) = 0, raised to the two ends
     public void CreateZiplineCountsVerticesFromDefinitionDistanceAndBend(float definition, float distance, float bend, int count)
     {
         var zipline = Zipline(false, definition, bend, 0f);
