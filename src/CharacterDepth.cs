@@ -73,6 +73,7 @@ namespace Rentetor.Rendering
         private Dictionary<Material, Material> _sharedMaterials;
         private float _receiverId = float.NaN;
         private float _tilemapId = -1;
+        private bool _alphad;
         private Dictionary<Material, Material> SharedMaterials
         {
             get { return _sharedMaterials ??= new Dictionary<Material, Material>(); }
@@ -220,7 +221,7 @@ namespace Rentetor.Rendering
         /// <summary>
         /// Passing true swaps to the plain sprite and default shadow materials; passing false
         /// restores the per-character instances. The per-character instances keep their property
-        /// values while swapped out.
+        /// values while swapped out, and later updates keep the swap.
         /// </summary>
         public void SetAlphad(bool alpha)
         {
@@ -228,6 +229,7 @@ namespace Rentetor.Rendering
             {
                 return;
             }
+            _alphad = alpha;
             if (alpha)
             {
                 AssignMaterialToRenderers(_defaultSpriteMaterial, _defaultShadowMaterial, _defaultShadowMultiplierMaterial);
@@ -294,8 +296,11 @@ namespace Rentetor.Rendering
 
             SetupMaterials();
             // Assigned on every call; SetMaterial skips renderers that already hold the same
-            // material, so repeated calls cost little.
-            AssignMaterialToRenderers(_characterDepthShared, _shadowDepthMaterial, _shadowMultiplierMaterial);
+            // material, so repeated calls cost little. While alphad, the plain materials stay.
+            if (_alphad)
+                AssignMaterialToRenderers(_defaultSpriteMaterial, _defaultShadowMaterial, _defaultShadowMultiplierMaterial);
+            else
+                AssignMaterialToRenderers(_characterDepthShared, _shadowDepthMaterial, _shadowMultiplierMaterial);
         }
 
         private void InitDepthRenderer()
@@ -521,9 +526,9 @@ namespace Rentetor.Rendering
                 // The initial value of -1 means none is set.
                 var currentId = _tilemapId >= 0 ? _tilemapId : _receiverId;
                 _characterDepthShared.SetFloat(OrthographicShadowFactory.IdID, currentId);
-                // Resets the data before rebuilding the texture from the current volumes; data
-                // from the previous build is not reused.
-                _shadowData = default;
+                // Resets the data before rebuilding from the current volumes; the texture is kept,
+                // so the rebuild writes into it in place.
+                _shadowData = new OrthographicShadowProcessor.SShadowReceiverData { texture = _shadowData.texture };
                 _shadowFactory.BuildDataArray(volumes, ref _shadowData.texture);
                 // Static volumes use channel mask 1 and dynamic ones use 8; the shader reads the
                 // matching channel.

@@ -99,6 +99,9 @@ namespace Rentetor.Rendering.Tests
             var data = (Texture2D)body.GetTexture(PositionID);
             Assert.Equal(new Vector4(2.5f, 1.75f, 2, 0), Decode(data, 0, 0));
             Assert.Equal(new Vector4(0.25f, 0.25f, 1.5f, 0), Decode(data, 0, 1));
+            character.UpdatePosition(new Vector3(4.25f, 2.5f, 0), 1f, false);
+            Assert.Same(data, body.GetTexture(PositionID)); // rebuilt in place
+            Assert.Equal(new Vector4(3.5f, 1.75f, 2, 0), Decode(data, 0, 0));
 
             character.SetOutlineColor(Color.red);
             character.ForceOutline(true);
@@ -203,6 +206,7 @@ namespace Rentetor.Rendering.Tests
             character.UpdatePosition(new Vector3(2.5f, 1.5f, 0), 1, false);
             var instances = Materials();
             character.SetAlphad(true);
+            character.UpdatePosition(new Vector3(2.5f, 1.5f, 0), 1, false);
             Assert.Equal(new[] { _sprite, _shadow, _multiplier }, Materials());
             character.SetAlphad(false);
             Assert.Equal(instances, Materials());
