@@ -128,6 +128,7 @@ namespace Rentetor.Rendering
 		private void OnDestroy()
 		{
 			CleanStates();
+			ClearRenderTexture();
 		}
 
 		internal void EnableElevationRangeDisplay()
@@ -156,6 +157,9 @@ namespace Rentetor.Rendering
 			}
 
 			CleanStates();
+			// The targets are given back; the next visible frame takes them again and redraws the mask.
+			_renderAtLeastOnce = true;
+			ClearRenderTexture();
 		}
 
 		internal void RenderElevationFocus(RenderTexture cameraTarget, float cameraMovement)

@@ -65,6 +65,12 @@ namespace Rentetor.Rendering.Tests
             for (var i = 0; i < 60; i++) EngineLoop.Frame(0.02f);
             Assert.Equal(0f, Instance.GetFloat(ElevationFocusData._opacityID));
             Assert.Equal(temporaries, RenderTexture.temporaryCount);
+
+            // Destroyed while shown, it gives its targets back.
+            _scene.Elevation.SetComplexDisplayElevation(volumes, Cells(1), 0.25f);
+            EngineLoop.Frame(0.02f);
+            Object.Destroy(_processor);
+            Assert.Equal(temporaries, RenderTexture.temporaryCount);
             Assert.Empty(LogsOf(LogType.Exception).Concat(LogsOf(LogType.Error)));
         }
 
