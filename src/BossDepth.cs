@@ -47,6 +47,11 @@ public class BossDepth : MonoBehaviour {
         DepthMaterial.SetFloat(FlipID, flipped ? 1 : 0);
     }
 
+    void OnDestroy() {
+        // The material was instantiated for this object, so it goes with it.
+        if (_depthMaterial != null) Destroy(_depthMaterial);
+    }
+
     void LateUpdate() {
         // Done in LateUpdate so the sprite copied is the one chosen by animation this frame.
         _depthRenderer.sprite = _bossRenderer.sprite;

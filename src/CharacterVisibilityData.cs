@@ -121,7 +121,7 @@ namespace Rentetor.Rendering
 
         /// <summary>
         /// Results are appended, so a reused list must be cleared first or earlier entries are
-        /// queried again; with no subscriber the invoke throws.
+        /// queried again; with no subscriber they stay as initialised.
         /// </summary>
         public void FillCellVisibility(List<Vector4> cellsToQuerry, List<SVisibilityResult> toFill)
         {
@@ -134,7 +134,7 @@ namespace Rentetor.Rendering
                 toFill.Add(res);
             }
 
-            VisibilityQuery(toFill, _visibilityQuerySampleCoordinates);
+            VisibilityQuery?.Invoke(toFill, _visibilityQuerySampleCoordinates);
         }
 
         internal int GetDelay => _frameDelayedBeforeEnableSeeThrough;
