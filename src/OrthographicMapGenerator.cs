@@ -49,9 +49,9 @@ namespace Rentetor.Rendering
             textureHeight = Mathf.CeilToInt(boundsSize.y * pixPerUnit);
             textureWidth = Mathf.CeilToInt(boundsSize.x * pixPerUnit);
                 
-            // Empty bounds still get a 1x1 texture so the caller can proceed, but false is
-            // returned.
-            if (textureHeight + textureWidth < 1)
+            // Bounds empty in either direction still get a texture of at least 1x1 so the caller
+            // can proceed, but false is returned.
+            if (textureHeight < 1 || textureWidth < 1)
             {
                 result = false;
                 textureHeight = Mathf.Max(1, textureHeight);
@@ -79,6 +79,8 @@ namespace Rentetor.Rendering
         {
             if (_camera.IsNull())
             {
+                RenderTexture.ReleaseTemporary(_temporaryRenderTexture);
+                _temporaryRenderTexture = null;
                 return;
             }
             

@@ -114,7 +114,7 @@ namespace Rentetor.Rendering
                 if (orthographicTilemapShadow.FloorElevation)
                 {
                     renderer = orthographicTilemapShadow.Renderer;
-                    floorMaterial = renderer.material;
+                    floorMaterial = renderer.sharedMaterial;
                 }
                 else
                 {
@@ -143,15 +143,13 @@ namespace Rentetor.Rendering
                     renderer.material.SetMatrix(OrthographicShadowFactory.CamToWorldID, OrthographicShadowProcessor.CamToWorld(camera, orthographicShadowFactory.ShadowCameraDirection, false, (PixelPerfectCamera)null));
                 }
 
-                // Passes a constant 10 for the camera distance; the cameraDistance argument is not
-                // used here.
-                renderer.material.SetFloat(OrthographicShadowFactory.CamDistanceID, 10f);
+                renderer.material.SetFloat(OrthographicShadowFactory.CamDistanceID, cameraDistance);
 
                 mapGenerator.FinalizeGeneration(depthMapRenderer.GetTexture(), targetLayer);
 
                 if (floorMaterial != null)
                 {
-                    renderer.material = floorMaterial;
+                    renderer.sharedMaterial = floorMaterial;
                 }
 
                 renderer.gameObject.layer = originalLayer;

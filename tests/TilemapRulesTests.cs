@@ -85,6 +85,15 @@ namespace Rentetor.Rendering.Tests
         private static void AssertVolume(Vector4 position, Vector4 size, SOrthographicShadowVolume v) =>
             Assert.True(position == v.Position && size == v.Size, $"expected {position} {size}, got {v.Position} {v.Size}");
 
+        // Notes the camera distance on the target's material when the generator camera renders.
+        private sealed class DistanceLog : MonoBehaviour
+        {
+            internal Renderer Target;
+            internal float Distance;
+
+            private void OnPreRender() => Distance = Target.sharedMaterial.GetFloat(OrthographicShadowFactory.CamDistanceID);
+        }
+
         private static OrthographicTilemapDepthMapRenderer DepthMap(OrthographicTilemapShadow shadow, string field = "_baseDepthMapRenderer") =>
             Get<OrthographicTilemapDepthMapRenderer>(shadow, field);
 
@@ -191,6 +200,42 @@ namespace Rentetor.Rendering.Tests
             Assert.Equal(new Vector3(11, 1.25f, -10), camera.transform.position);
             Assert.Equal(1 << LayerMask.NameToLayer("DepthMapCapture"), camera.cullingMask);
             Assert.Equal((82, 62), (camera.targetTexture.width, camera.targetTexture.height));
+        }
+
+        [Fact]
+        public void GenerateUsesTheGivenCameraDistance()
+        {
+            var scene = Assets();
+            scene.LoadTilemap();
+            Frames(2);
+            var renderer = new GameObject("Depth map").AddComponent<OrthographicTilemapDepthMapRenderer>();
+            var log = Add<DistanceLog>(scene.MapGenerator.GetCamera().gameObject, ("Target", renderer.GetRenderer()));
+
+            Assert.True(scene.DepthMapProvider.Generate(scene.TilemapShadow, renderer, scene.Factory, 20f));
+            Assert.Equal(20f, log.Distance);
+        }
+
+        [Fact]
+        public void BoundsOfZeroWidthGetATextureOfOnePixelWideAndReportFailure()
+        {
+            var scene = Assets();
+            Assert.False(scene.MapGenerator.PrepareGeneration(null, Vector2.zero, new Vector2(0, 2), RenderTextureFormat.DefaultHDR, out var width, out var height));
+            Assert.Equal((1, 72), (width, height));
+        }
+
+        [Fact]
+        public void WithoutACameraFinalizeStillReleasesTheTemporary()
+        {
+            var scene = Assets();
+            var generator = Add<OrthographicMapGenerator>(Build("Generator"), ("_tilemapProvider", scene.DepthMapProvider));
+            Activate(generator.gameObject);
+            var temporaries = RenderTexture.temporaryCount;
+            for (var i = 0; i < 2; i++)
+            {
+                Assert.True(generator.PrepareGeneration(null, Vector2.zero, new Vector2(1, 1), RenderTextureFormat.DefaultHDR, out _, out _));
+                generator.FinalizeGeneration(null, 0);
+            }
+            Assert.Equal(temporaries, RenderTexture.temporaryCount);
         }
 
         [Theory]
