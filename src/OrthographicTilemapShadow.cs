@@ -43,6 +43,7 @@ namespace Rentetor.Rendering
         public bool _simplifiedShadow;
 
         private int _tilemapID = -1;
+        private bool _started;
 
         private List<Vector4> _positions = new List<Vector4>(350);
         private List<Vector4> _sizes = new List<Vector4>(350);
@@ -181,11 +182,9 @@ namespace Rentetor.Rendering
             {
                 for (int y = yMin; y < yMax; y++)
                 {
-                    // The sprite is looked up at z 0 whatever z is, so every z slice repeats the
-                    // same tiles.
                     for (int z = zMin; z < zMax; z++)
                     {
-                        var sprite = tilemap.GetSprite(new Vector3Int(x, y, 0));
+                        var sprite = tilemap.GetSprite(new Vector3Int(x, y, z));
                         if (sprite == null) continue;
                         var center = tilemap.GetCellCenterWorld(new Vector3Int(x, y, z));
                         var pivot = (Vector3)sprite.pivot;
@@ -231,6 +230,14 @@ namespace Rentetor.Rendering
                 UpdateShadowCaster();
             }
             Register(true);
+            _started = true;
+        }
+        /// <summary>
+        /// Start covers the first enable; a later one restores what OnDisable removed.
+        /// </summary>
+        private void OnEnable()
+        {
+            if (_started) Start();
         }
         private void OnDisable()
         {
@@ -445,8 +452,12 @@ namespace Rentetor.Rendering
         {
             if (!OrthographicShadowFactory.EnableShadows || Queue.IsNullOrEmpty()) yield break;
             var currentTilemap = Queue.Dequeue();
-            currentTilemap.UpdateShadowReceiver();
-            currentTilemap.UpdateShadowCaster();
+            // A tilemap disabled while queued was cleared by OnDisable and stays so.
+            if (currentTilemap && currentTilemap.isActiveAndEnabled)
+            {
+                currentTilemap.UpdateShadowReceiver();
+                currentTilemap.UpdateShadowCaster();
+            }
 
             yield return null;
             yield return ProcessUpdateShadowsQueue();

@@ -317,6 +317,20 @@ namespace Rentetor.Rendering.Tests
         }
 
         [Fact]
+        public void ATilemapDisabledWhileQueuedStaysCleared()
+        {
+            var scene = Assets();
+            Room(scene, (0, scene.Wall, Vector3.one));
+            var second = Room(scene, (0, scene.Floor, Vector3.one));
+            Frames(1);
+            second.enabled = false;
+            Frames(2);
+
+            Assert.Single(scene.Receiver.GetIds());
+            Assert.Null(DepthMap(second));
+        }
+
+        [Fact]
         public void AFactoryOrRoomChangeQueuesAnUpdate()
         {
             var scene = Assets();
@@ -366,6 +380,24 @@ namespace Rentetor.Rendering.Tests
             Assert.False(scene.Receiver.HasId(id));
             Assert.True(instance == null, "the shadow material instance is destroyed");
             Assert.True(depthMap == null, "the depth-map object is destroyed");
+        }
+
+        [Fact]
+        public void EnablingAgainRegistersAndListensAgain()
+        {
+            var scene = Assets();
+            scene.LoadTilemap();
+            Frames(2);
+            scene.TilemapShadow.enabled = false;
+            scene.TilemapShadow.enabled = true;
+            Frames(2);
+            Assert.True(scene.Receiver.HasId(scene.TilemapShadow.TilemapID));
+            Assert.Equal(2, Cast(scene).Count);
+
+            Set(scene.TilemapShadow, ("_castShadow", false));
+            scene.Factory.CallOnValueChange();
+            Frames(2);
+            Assert.Empty(Cast(scene));
         }
 
         [Fact]
