@@ -295,10 +295,12 @@ namespace Rentetor.Rendering
 
         /// <summary>
         /// Marking both caster and receiver as dirty forces a full rebuild on the first
-        /// PostRenderShadow after enabling.
+        /// PostRenderShadow after enabling. The basic processor takes the receiver materials again,
+        /// as ClearMaterials destroyed the ones it had.
         /// </summary>
         internal void EnableShadows()
         {
+            InitBasicProcessor();
             Register(true);
             OnShadowCasterChange();
             OnShadowReceiverChange();

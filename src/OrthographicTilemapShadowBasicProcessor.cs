@@ -32,7 +32,7 @@ namespace Rentetor.Rendering
                         // The current ShadowTargetBis is copied first so the normal-with-simple
                         // pass can read the earlier layers while writing to that same target.
                         Graphics.Blit(ShadowTargetBis, TemporaryDepth);
-                        ReceiverNormalWithSimpleMaterial.SetTexture(OrthographicShadowFactory.SpriteDepthTemporaryID, TemporaryDepth);
+                        ReceiverNormalWithSimpleMaterial?.SetTexture(OrthographicShadowFactory.SpriteDepthTemporaryID, TemporaryDepth);
                         BlitShadowLayer(ReceiverSimpleShadeMaterial, ShadowTargetBisSpecialShadow, texture, entry);
                         BlitShadowLayer(ReceiverNormalWithSimpleMaterial, ShadowTargetBis, texture, entry);
                         break;

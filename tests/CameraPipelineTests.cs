@@ -140,6 +140,21 @@ namespace Rentetor.Rendering.Tests
         }
 
         [Fact]
+        public void TheBasicProcessorDrawsTheReceiversAgainAfterARestart()
+        {
+            OrthographicShadowProcessor.UseOptimizedShadows = false;
+            var scene = DemoScene.Load();
+            Frames(1);
+            var cameraProcessor = scene.MainCamera.GetComponent<CameraProcessor>();
+            cameraProcessor.enabled = false;
+            cameraProcessor.enabled = true;
+            Graphics.blits.Clear();
+            Frames(1);
+
+            Assert.Equal(2, Graphics.blits.Count(b => b.Pass == 0 && b.Material != null && b.Material.name.StartsWith("Receiver")));
+        }
+
+        [Fact]
         public void ReceiverAndCasterDataFollowTheRegistrations()
         {
             var scene = DemoScene.Load();
