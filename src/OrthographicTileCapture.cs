@@ -120,23 +120,24 @@ namespace Rentetor.Rendering
             _targetCamera.targetTexture = targetTexture;
         }
 
-        /// <summary>
-        /// Only _captureBase is set to null after release; the other three fields still point at
-        /// released textures.
-        /// </summary>
+        void OnDestroy()
+        {
+            ClearAll();
+        }
+
         void ClearAll()
         {
             RenderTexture.ReleaseTemporary(_captureBase);
             _captureBase = null;
 
             RenderTexture.ReleaseTemporary(_captureReceiverVolumes);
-            _captureBase = null;
+            _captureReceiverVolumes = null;
 
             RenderTexture.ReleaseTemporary(_captureShadowVolumes);
-            _captureBase = null;
+            _captureShadowVolumes = null;
 
             RenderTexture.ReleaseTemporary(_capturePerformances);
-            _captureBase = null;
+            _capturePerformances = null;
         }
 
         void CreateRT()

@@ -23,7 +23,7 @@ namespace Rentetor.Rendering
 
             if( _covercoordinates != null )
             {
-                Vector4[] array = new Vector4[ 20 ];
+                Vector4[] array = new Vector4[ 30 ];
                 for( int i = 0; i < Mathf.Min( _covercoordinates.Length, 30 ); i++ )
                 {
                     array[ i ] = _covercoordinates[ i ];
@@ -36,7 +36,7 @@ namespace Rentetor.Rendering
 
             if( _jumpCoordinates != null )
             {
-                Vector4[] array = new Vector4[ 40 ];
+                Vector4[] array = new Vector4[ 60 ];
                 for( int i = 0; i < Mathf.Min( _jumpCoordinates.Length, 60 ); i++ )
                 {
                     array[ i ] = _jumpCoordinates[ i ];
