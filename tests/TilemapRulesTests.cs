@@ -85,6 +85,15 @@ namespace Rentetor.Rendering.Tests
         private static void AssertVolume(Vector4 position, Vector4 size, SOrthographicShadowVolume v) =>
             Assert.True(position == v.Position && size == v.Size, $"expected {position} {size}, got {v.Position} {v.Size}");
 
+        // Notes the camera distance on the target's material when the generator camera renders.
+        private sealed class DistanceLog : MonoBehaviour
+        {
+            internal Renderer Target;
+            internal float Distance;
+
+            private void OnPreRender() => Distance = Target.sharedMaterial.GetFloat(OrthographicShadowFactory.CamDistanceID);
+        }
+
         private static OrthographicTilemapDepthMapRenderer DepthMap(OrthographicTilemapShadow shadow, string field = "_baseDepthMapRenderer") =>
             Get<OrthographicTilemapDepthMapRenderer>(shadow, field);
 
@@ -193,6 +202,42 @@ namespace Rentetor.Rendering.Tests
             Assert.Equal((82, 62), (camera.targetTexture.width, camera.targetTexture.height));
         }
 
+        [Fact]
+        public void GenerateUsesTheGivenCameraDistance()
+        {
+            var scene = Assets();
+            scene.LoadTilemap();
+            Frames(2);
+            var renderer = new GameObject("Depth map").AddComponent<OrthographicTilemapDepthMapRenderer>();
+            var log = Add<DistanceLog>(scene.MapGenerator.GetCamera().gameObject, ("Target", renderer.GetRenderer()));
+
+            Assert.True(scene.DepthMapProvider.Generate(scene.TilemapShadow, renderer, scene.Factory, 20f));
+            Assert.Equal(20f, log.Distance);
+        }
+
+        [Fact]
+        public void BoundsOfZeroWidthGetATextureOfOnePixelWideAndReportFailure()
+        {
+            var scene = Assets();
+            Assert.False(scene.MapGenerator.PrepareGeneration(null, Vector2.zero, new Vector2(0, 2), RenderTextureFormat.DefaultHDR, out var width, out var height));
+            Assert.Equal((1, 72), (width, height));
+        }
+
+        [Fact]
+        public void WithoutACameraFinalizeStillReleasesTheTemporary()
+        {
+            var scene = Assets();
+            var generator = Add<OrthographicMapGenerator>(Build("Generator"), ("_tilemapProvider", scene.DepthMapProvider));
+            Activate(generator.gameObject);
+            var temporaries = RenderTexture.temporaryCount;
+            for (var i = 0; i < 2; i++)
+            {
+                Assert.True(generator.PrepareGeneration(null, Vector2.zero, new Vector2(1, 1), RenderTextureFormat.DefaultHDR, out _, out _));
+                generator.FinalizeGeneration(null, 0);
+            }
+            Assert.Equal(temporaries, RenderTexture.temporaryCount);
+        }
+
         [Theory]
         [InlineData(false, false, "normal", 8f, EType.Normal, "DepthDisplay", "DepthMapDisplay", null, null)]
         [InlineData(true, false, "floor", 8f, EType.Floor, "DepthDisplay", "DepthMapDisplay", null, null)]
@@ -272,6 +317,20 @@ namespace Rentetor.Rendering.Tests
         }
 
         [Fact]
+        public void ATilemapDisabledWhileQueuedStaysCleared()
+        {
+            var scene = Assets();
+            Room(scene, (0, scene.Wall, Vector3.one));
+            var second = Room(scene, (0, scene.Floor, Vector3.one));
+            Frames(1);
+            second.enabled = false;
+            Frames(2);
+
+            Assert.Single(scene.Receiver.GetIds());
+            Assert.Null(DepthMap(second));
+        }
+
+        [Fact]
         public void AFactoryOrRoomChangeQueuesAnUpdate()
         {
             var scene = Assets();
@@ -321,6 +380,24 @@ namespace Rentetor.Rendering.Tests
             Assert.False(scene.Receiver.HasId(id));
             Assert.True(instance == null, "the shadow material instance is destroyed");
             Assert.True(depthMap == null, "the depth-map object is destroyed");
+        }
+
+        [Fact]
+        public void EnablingAgainRegistersAndListensAgain()
+        {
+            var scene = Assets();
+            scene.LoadTilemap();
+            Frames(2);
+            scene.TilemapShadow.enabled = false;
+            scene.TilemapShadow.enabled = true;
+            Frames(2);
+            Assert.True(scene.Receiver.HasId(scene.TilemapShadow.TilemapID));
+            Assert.Equal(2, Cast(scene).Count);
+
+            Set(scene.TilemapShadow, ("_castShadow", false));
+            scene.Factory.CallOnValueChange();
+            Frames(2);
+            Assert.Empty(Cast(scene));
         }
 
         [Fact]
