@@ -352,7 +352,8 @@ namespace Rentetor.Rendering
 
                 mat.SetFloat(OrthographicShadowFactory.IdID, id);
 
-                _shadowData = new OrthographicShadowProcessor.SShadowReceiverData();
+                // The data texture is kept, so the rebuild writes into it in place.
+                _shadowData = new OrthographicShadowProcessor.SShadowReceiverData { texture = _shadowData.texture };
                 _factory.BuildDataArray(volumes.List, ref _shadowData.texture);
 
                 _factory.BuildDataArray(volumes.List, _positions, _sizes);

@@ -341,6 +341,7 @@ namespace Rentetor.Rendering.Tests
             Frames(1);
             material = scene.TilemapRenderer.sharedMaterial;
             Assert.Equal(new Vector4(7, 2, 0, 0), Crate(0));
+            var data = material.GetTexture(OrthographicShadowFactory.PositionID);
 
             // The queue is still running, so the change waits a frame. The scale applies to cell and size, not to the offset.
             Set(scene.Factory, ("_gameplayScale", new Vector3(2, 1, 0.5f)));
@@ -353,6 +354,7 @@ namespace Rentetor.Rendering.Tests
             scene.Room.Elevation = 2;
             Frames(1);
             Assert.Equal(new Vector4(10, 1.5f, 1, 0), Crate(0));
+            Assert.Same(data, material.GetTexture(OrthographicShadowFactory.PositionID)); // rebuilt in place
         }
 
         [Theory]
