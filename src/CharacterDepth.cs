@@ -230,14 +230,7 @@ namespace Rentetor.Rendering
                 return;
             }
             _alphad = alpha;
-            if (alpha)
-            {
-                AssignMaterialToRenderers(_defaultSpriteMaterial, _defaultShadowMaterial, _defaultShadowMultiplierMaterial);
-            }
-            else
-            {
-                AssignMaterialToRenderers(_characterDepthShared, _shadowDepthMaterial, _shadowMultiplierMaterial);
-            }
+            AssignCurrentMaterials();
         }
 
         public void SetTarget(bool target)
@@ -297,10 +290,7 @@ namespace Rentetor.Rendering
             SetupMaterials();
             // Assigned on every call; SetMaterial skips renderers that already hold the same
             // material, so repeated calls cost little. While alphad, the plain materials stay.
-            if (_alphad)
-                AssignMaterialToRenderers(_defaultSpriteMaterial, _defaultShadowMaterial, _defaultShadowMultiplierMaterial);
-            else
-                AssignMaterialToRenderers(_characterDepthShared, _shadowDepthMaterial, _shadowMultiplierMaterial);
+            AssignCurrentMaterials();
         }
 
         private void InitDepthRenderer()
@@ -355,6 +345,18 @@ namespace Rentetor.Rendering
                     _defaultMaterial = item.sharedMaterial;
                     break;
                 }
+            }
+        }
+
+        private void AssignCurrentMaterials()
+        {
+            if (_alphad)
+            {
+                AssignMaterialToRenderers(_defaultSpriteMaterial, _defaultShadowMaterial, _defaultShadowMultiplierMaterial);
+            }
+            else
+            {
+                AssignMaterialToRenderers(_characterDepthShared, _shadowDepthMaterial, _shadowMultiplierMaterial);
             }
         }
 
@@ -526,9 +528,7 @@ namespace Rentetor.Rendering
                 // The initial value of -1 means none is set.
                 var currentId = _tilemapId >= 0 ? _tilemapId : _receiverId;
                 _characterDepthShared.SetFloat(OrthographicShadowFactory.IdID, currentId);
-                // Resets the data before rebuilding from the current volumes; the texture is kept,
-                // so the rebuild writes into it in place.
-                _shadowData = new OrthographicShadowProcessor.SShadowReceiverData { texture = _shadowData.texture };
+                // The texture from the previous build is kept, so the rebuild writes into it in place.
                 _shadowFactory.BuildDataArray(volumes, ref _shadowData.texture);
                 // Static volumes use channel mask 1 and dynamic ones use 8; the shader reads the
                 // matching channel.

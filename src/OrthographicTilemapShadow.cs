@@ -352,8 +352,7 @@ namespace Rentetor.Rendering
 
                 mat.SetFloat(OrthographicShadowFactory.IdID, id);
 
-                // The data texture is kept, so the rebuild writes into it in place.
-                _shadowData = new OrthographicShadowProcessor.SShadowReceiverData { texture = _shadowData.texture };
+                // The data texture from the previous build is kept, so the rebuild writes into it in place.
                 _factory.BuildDataArray(volumes.List, ref _shadowData.texture);
 
                 _factory.BuildDataArray(volumes.List, _positions, _sizes);
