@@ -304,8 +304,7 @@ namespace Rentetor.Rendering
             for(int i = 0; i < count * 2 - 2; i+=2)
             {
                 targetIndices[i] = i/2;
-                if(i < (count * 2) - 2)
-                    targetIndices[i + 1] = i/2 + 1;
+                targetIndices[i + 1] = i/2 + 1;
             }
             
             List<float> lenghts = new List<float>() {0f};

@@ -142,10 +142,7 @@ namespace Rentetor.Rendering
             for( int i = 0; i < vertexCount * 2 - 2; i += 2 )
             {
                 indices[ i ] = i / 2;
-                if( i < vertexCount * 2 - 2 )
-                {
-                    indices[ i + 1 ] = i / 2 + 1;
-                }
+                indices[ i + 1 ] = i / 2 + 1;
             }
 
             List<float> uvCoords = new List<float>() { 0f };
