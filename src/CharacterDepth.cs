@@ -534,11 +534,11 @@ namespace Rentetor.Rendering
                 // matching channel.
                 if (isStatic)
                 {
-                    _characterDepthShared.SetFloat(OrthographicShadowFactory.ChannelMaskID, 1);
+                    _characterDepthShared.SetFloat(OrthographicShadowFactory.ChannelMaskID, OrthographicShadowFactory.AlphaChannelOnlyMask);
                 }
                 else
                 {
-                    _characterDepthShared.SetFloat(OrthographicShadowFactory.ChannelMaskID, 8);
+                    _characterDepthShared.SetFloat(OrthographicShadowFactory.ChannelMaskID, OrthographicShadowFactory.RedChannelOnlyMask);
                 }
                 _characterDepthShared.SetTexture(OrthographicShadowFactory.PositionID, _shadowData.texture);
                 _characterDepthShared.SetInt(OrthographicShadowFactory.QuantityID, volumes.Count);

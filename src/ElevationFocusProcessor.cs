@@ -491,9 +491,8 @@ namespace Rentetor.Rendering
 
 		private bool BlendingReachTarget(float current, float target)
 		{
-			const float diff = 0.01f;
 			// Values within 0.01 snap to the target, so the damping never runs on forever.
-			return Mathf.Abs(target - current) < diff;
+			return Mathf.Abs(target - current) < _SMOOTH_DAMP_PRECISION;
 		}
 
 		private float TrySmoothDamp(float current, float target, ref float velocity, float smoothTime, out bool hasChanged)

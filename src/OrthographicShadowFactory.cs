@@ -767,9 +767,9 @@ namespace Rentetor.Rendering
         }
         private string[] InitKeyWordArray()
         {
-            _texturedKeywordArray = new string[16];
+            _texturedKeywordArray = new string[TexturedShadowCount];
             var prefix = "CASTER";
-            for (int i = 0; i < 16; i++)
+            for (int i = 0; i < TexturedShadowCount; i++)
             {
                 _texturedKeywordArray[i] = prefix + i.ToString();
             }
@@ -777,7 +777,7 @@ namespace Rentetor.Rendering
         }
 		private void InitIDArray()
 		{
-            _texturedIDdArray = new int[16];
+            _texturedIDdArray = new int[TexturedShadowCount];
 			_texturedIDdArray[0] = TexturedVolumeTexture0ID;
 			_texturedIDdArray[1] = TexturedVolumeTexture1ID;
             _texturedIDdArray[2] = TexturedVolumeTexture2ID;

@@ -359,9 +359,9 @@ namespace Rentetor.Rendering
 
                 // Channel mask 1 for simplified shadows, 8 otherwise.
                 if (SimplifiedShadow)
-                    mat.SetFloat(OrthographicShadowFactory.ChannelMaskID, 1);
+                    mat.SetFloat(OrthographicShadowFactory.ChannelMaskID, OrthographicShadowFactory.AlphaChannelOnlyMask);
                 else
-                    mat.SetFloat(OrthographicShadowFactory.ChannelMaskID, 8);
+                    mat.SetFloat(OrthographicShadowFactory.ChannelMaskID, OrthographicShadowFactory.RedChannelOnlyMask);
 
                 mat.SetTexture(OrthographicShadowFactory.PositionID, _shadowData.texture);
                 mat.SetInt(OrthographicShadowFactory.QuantityID, volumes.List.Count);
