@@ -274,7 +274,7 @@ namespace Rentetor.Rendering
             EnsureInitialized();
             if (_characterDepthShared.IsNotNull())
             {
-                _characterDepthShared.SetFloat(VehicleDirectionID, (float)direction);
+                _characterDepthShared.SetFloat(VehicleDirectionID, direction);
             }
         }
         

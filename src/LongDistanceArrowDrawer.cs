@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using Rentetor.Tools;
 using UnityEngine;
 using UnityEngine.Rendering;
@@ -307,7 +306,6 @@ namespace Rentetor.Rendering
                 targetIndices[i + 1] = i/2 + 1;
             }
             
-            List<float> lenghts = new List<float>() {0f};
             float inv = 1f / count;
             Vector4 armature = new Vector4(0 , 0, 0, 1f);
             float currentLenght = 0f;

@@ -474,7 +474,7 @@ namespace Rentetor.Rendering
             _tilemapShadowOptimizedProcessor.Init(Cam);
         }
 
-        OrthographicTilemapShadowProcessor CurrentTilemapShadowProcessor => UseOptimizedShadows ? _tilemapShadowOptimizedProcessor : (OrthographicTilemapShadowProcessor)_tilemapShadowBasicProcessor;
+        OrthographicTilemapShadowProcessor CurrentTilemapShadowProcessor => UseOptimizedShadows ? _tilemapShadowOptimizedProcessor : _tilemapShadowBasicProcessor;
 
         void Register(bool toggle)
         {
@@ -509,7 +509,7 @@ namespace Rentetor.Rendering
             // The rotation is transposed to invert it, then the third row is negated to flip the
             // depth axis. Row 3 holds the camera position, so the matrix carries both orientation
             // and translation for the shaders.
-            var m = Matrix4x4.Rotate(Quaternion.Euler(shadowCameraDirection.x, shadowCameraDirection.y, shadowCameraDirection.z)); ;
+            var m = Matrix4x4.Rotate(Quaternion.Euler(shadowCameraDirection.x, shadowCameraDirection.y, shadowCameraDirection.z));
             m = m.transpose;
             m.SetRow(2, -m.GetRow(2));
             if (usePixelPerfectComponent)
@@ -934,7 +934,7 @@ namespace Rentetor.Rendering
                     continue;
 
                 res.VisibilityValue = resultVisibilityProportionOutput[index];
-                res.VisibilityResult = (EVisibilityResult)Mathf.RoundToInt(resultVisibilityTypeOutput[index]);
+                res.VisibilityResult = (EVisibilityResult)resultVisibilityTypeOutput[index];
                 res.GridPosition = new Vector3Int(resultVisibilityCellPositionXOutput[index], resultVisibilityCellPositionYOutput[index], resultVisibilityCellPositionZOutput[index]);
 
                 cellsToQuery[index] = res;

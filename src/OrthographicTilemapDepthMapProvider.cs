@@ -1,5 +1,4 @@
 using UnityEngine;
-using UnityEngine.U2D;
 
 namespace Rentetor.Rendering
 {
@@ -140,7 +139,7 @@ namespace Rentetor.Rendering
                 if (camera.IsNotNull())
                 {
                     renderer.material.SetVector(OrthographicShadowFactory.CamParameterID, new Vector4(camera.orthographicSize * camera.aspect, camera.orthographicSize, 0f, 0f));
-                    renderer.material.SetMatrix(OrthographicShadowFactory.CamToWorldID, OrthographicShadowProcessor.CamToWorld(camera, orthographicShadowFactory.ShadowCameraDirection, false, (PixelPerfectCamera)null));
+                    renderer.material.SetMatrix(OrthographicShadowFactory.CamToWorldID, OrthographicShadowProcessor.CamToWorld(camera, orthographicShadowFactory.ShadowCameraDirection, false));
                 }
 
                 renderer.material.SetFloat(OrthographicShadowFactory.CamDistanceID, cameraDistance);

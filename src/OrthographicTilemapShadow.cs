@@ -187,7 +187,7 @@ namespace Rentetor.Rendering
                         var sprite = tilemap.GetSprite(new Vector3Int(x, y, z));
                         if (sprite == null) continue;
                         var center = tilemap.GetCellCenterWorld(new Vector3Int(x, y, z));
-                        var pivot = (Vector3)sprite.pivot;
+                        var pivot = sprite.pivot;
                         var size = sprite.bounds.size;
                         // Pivot as a fraction of the sprite rect, e.g. pivot (8,0) on a 16x32 rect
                         // gives (0.5,0); with size 1x2 the tile spans center-(0.5,0) to
@@ -343,7 +343,6 @@ namespace Rentetor.Rendering
                 // set earlier through SimplifiedShadow.
                 _factory.Fill(_tilemap, EShadowVolumeType.Receiver, volumes.List, out var sameSimplestShadow);
                 SimplifiedShadow = sameSimplestShadow;
-                volumes.List.SafeCount();
                 // Registration assigns _tilemapID, which the float id, depth map ids and processor
                 // dictionary key all derive from.
                 _receiver.RegisterShadow(this, volumes.List, out _tilemapID,FloorElevation, SimplifiedShadow);

@@ -1,5 +1,3 @@
-using System.Collections.Generic;
-
 using UnityEngine;
 
 namespace Rentetor.Rendering
@@ -145,15 +143,13 @@ namespace Rentetor.Rendering
                 indices[ i + 1 ] = i / 2 + 1;
             }
 
-            List<float> uvCoords = new List<float>() { 0f };
-
             float increment = 1f / vertexCount;
 
             Vector4 tangent = new Vector4( 0f, 0f, 0f, 1f );
 
             float uvCoord = 0f;
 
-            var tangentDirection = ( Vector3 )( vertices[ vertexCount - 1 ] - vertices[ 0 ] );
+            Vector3 tangentDirection = vertices[ vertexCount - 1 ] - vertices[ 0 ];
 
             tangentDirection = Vector3.Normalize( tangentDirection );
 
@@ -163,25 +159,25 @@ namespace Rentetor.Rendering
 
             for( int i = 0; i < vertexCount; i++ )
             {
-                var vertex = ( Vector3 )vertices[ i ];
+                Vector3 vertex = vertices[ i ];
                 meshVertices[ i ] = vertex;
 
                 Vector3 nextVertex;
 
                 if( i < vertexCount - 1 )
                 {
-                    nextVertex = ( Vector3 )vertices[ i + 1 ];
+                    nextVertex = vertices[ i + 1 ];
                 }
                 else
                 {
-                    nextVertex = ( Vector3 )vertices[ i ];
+                    nextVertex = vertices[ i ];
                 }
 
                 Vector3 previousVertex;
                 if( i == 0 )
                 {
                     uv1[ i ] = new Vector2( 0.5f, 0f );
-                    previousVertex = ( Vector3 )vertices[ i ];
+                    previousVertex = vertices[ i ];
                 }
                 else
                 {
@@ -195,7 +191,7 @@ namespace Rentetor.Rendering
 
                     uv1[ i ] = new Vector2( 0.5f, y );
                     uv2[ i ] = new Vector2( 0.5f, coordInc );
-                    previousVertex = ( Vector3 )vertices[ i - 1 ];
+                    previousVertex = vertices[ i - 1 ];
                 }
 
                 tangents[ i ] = tg;
