@@ -62,7 +62,7 @@ namespace Rentetor.Rendering
 
         private bool _scheduleZoomUpdate;
 
-        private Action onZoomChangeCallback => _onZoomChangeCallback ?? (_onZoomChangeCallback = ZoomUpdate);
+        private Action OnZoomChangeCallback => _onZoomChangeCallback ?? (_onZoomChangeCallback = ZoomUpdate);
         private Material OutlineMaterial => _outlineMaterial.IsNull() ? _outlineMaterial = _characterVisibilityData.OutlineMaterial : _outlineMaterial;
         private Material SeeThroughCellMaterial => _seeThrouhCellMaterial.IsNull() ? _seeThrouhCellMaterial = _characterVisibilityData.SeeThrouhCellMaterial : _seeThrouhCellMaterial;
         private Material SeeThrouhBlurMaterial => _seeThrouhBlurMaterial.IsNull() ? _seeThrouhBlurMaterial = _characterVisibilityData.SeeThrouhBlurMaterial : _seeThrouhBlurMaterial;
@@ -119,11 +119,11 @@ namespace Rentetor.Rendering
                 else
                 {
                     _cellQuantity = data.CellsPositions.Length;
-                    int filledWith3D = Mathf.Min(_cellQuantity, _maximumPossibleCells);
+                    int filledCells = Mathf.Min(_cellQuantity, _maximumPossibleCells);
                     _cellsCoordinates = new Vector4[_maximumPossibleCells];
                     // The w component is unused and left at zero; unused slots are zeroed too.
-                    for (int i = 0; i < filledWith3D; i++) _cellsCoordinates[i] = new Vector4(data.CellsPositions[i].x, data.CellsPositions[i].y, data.CellsPositions[i].z, default);
-                    for (int i = filledWith3D; i < _maximumPossibleCells; i++) _cellsCoordinates[i] = Vector4.zero;
+                    for (int i = 0; i < filledCells; i++) _cellsCoordinates[i] = new Vector4(data.CellsPositions[i].x, data.CellsPositions[i].y, data.CellsPositions[i].z, default);
+                    for (int i = filledCells; i < _maximumPossibleCells; i++) _cellsCoordinates[i] = Vector4.zero;
                 }
                 if (data.CharactersPositions == null)
                 {
@@ -135,32 +135,32 @@ namespace Rentetor.Rendering
                 {
                     bool detectedChange = false;
                     _charactersQuantity = data.CharactersPositions.Length;
-                    int filledWith = Mathf.Min(_charactersQuantity, _maximumPossibleCharacters);
+                    int filledCharacters = Mathf.Min(_charactersQuantity, _maximumPossibleCharacters);
                     // A new count always restarts the size-up, with no per-slot compare.
                     if (_charactersQuantity != _previousCharacterQuantity) detectedChange = true;
                     _previousCharacterQuantity = _charactersQuantity;
-                    var newVector = new Vector4[_maximumPossibleCharacters];
+                    var newCoordinates = new Vector4[_maximumPossibleCharacters];
                     if (detectedChange)
                     {
-                        for (int i = 0; i < filledWith; i++) newVector[i] = new Vector4(data.CharactersPositions[i].x, data.CharactersPositions[i].y, data.CharactersPositions[i].z, default);
-                        for (int i = filledWith; i < _maximumPossibleCharacters; i++) newVector[i] = Vector4.zero;
+                        for (int i = 0; i < filledCharacters; i++) newCoordinates[i] = new Vector4(data.CharactersPositions[i].x, data.CharactersPositions[i].y, data.CharactersPositions[i].z, default);
+                        for (int i = filledCharacters; i < _maximumPossibleCharacters; i++) newCoordinates[i] = Vector4.zero;
                     }
                     else
                     {
-                        for (int i = 0; i < filledWith; i++)
+                        for (int i = 0; i < filledCharacters; i++)
                         {
-                            newVector[i] = new Vector4(data.CharactersPositions[i].x, data.CharactersPositions[i].y, data.CharactersPositions[i].z, default);
+                            newCoordinates[i] = new Vector4(data.CharactersPositions[i].x, data.CharactersPositions[i].y, data.CharactersPositions[i].z, default);
                             // Squared distance over 0.01 means a move of more than 0.1 units in
                             // any slot restarts the size-up.
-                            if (Vector4.SqrMagnitude(_charactersCoordinates[i] - newVector[i]) > 0.01f) detectedChange = true;
+                            if (Vector4.SqrMagnitude(_charactersCoordinates[i] - newCoordinates[i]) > 0.01f) detectedChange = true;
                         }
-                        for (int i = filledWith; i < _maximumPossibleCharacters; i++)
+                        for (int i = filledCharacters; i < _maximumPossibleCharacters; i++)
                         {
-                            newVector[i] = Vector4.zero;
+                            newCoordinates[i] = Vector4.zero;
                             if (Vector4.SqrMagnitude(_charactersCoordinates[i]) > 0.01f) detectedChange = true;
                         }
                     }
-                    _charactersCoordinates = newVector;
+                    _charactersCoordinates = newCoordinates;
                     // Restarts from 0.05 rather than 0 so the cut-out shows slightly on the first
                     // frame.
                     if (detectedChange) _sizeUpAccumulation = 0.05f;
@@ -219,7 +219,7 @@ namespace Rentetor.Rendering
             // With no zoom value assigned, zoom changes never trigger a redraw.
             if (_zoomFactor == default) return;
 
-            _zoomFactor.Listen(this, onZoomChangeCallback, register);
+            _zoomFactor.Listen(this, OnZoomChangeCallback, register);
         }
 
         private void ZoomUpdate()

@@ -26,9 +26,9 @@ namespace Rentetor.Rendering
             ActiveDepthLights.Add(lightToAdd);
         }
 
-        public void UnRegisterLight(DepthLight lightToAdd)
+        public void UnRegisterLight(DepthLight lightToRemove)
         {
-            ActiveDepthLights.Remove(lightToAdd);
+            ActiveDepthLights.Remove(lightToRemove);
         }
 
         public void ClearAll()

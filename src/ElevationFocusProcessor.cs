@@ -225,7 +225,7 @@ namespace Rentetor.Rendering
 		/// Fills the cell and volume arrays and draws the mask into targetRenderTexture, using
 		/// supportRenderTexture as scratch space.
 		/// </summary>
-		private void GenerateRenderTargetMask(Material elevationInstance, ElevationFocusProcessor.FocusState focus, RenderTexture supportRenderTexture, RenderTexture targetRenderTexture, RenderTexture preRendered = null)
+		private void GenerateRenderTargetMask(Material elevationInstance, FocusState focus, RenderTexture supportRenderTexture, RenderTexture targetRenderTexture, RenderTexture preRendered = null)
 		{
 			var cells = focus.ComplexCellsList;
 			var totalCells = focus.ComplexCellsListSize;
@@ -272,25 +272,25 @@ namespace Rentetor.Rendering
 			//2/4 manage volumes positions/sizes/count.
 			//===============================
 			var volumes = focus.ComplexVolumesList;
-			var floodVolumes = focus.ComplexVolumesListSize;
+			var totalVolumes = focus.ComplexVolumesListSize;
 			if (!volumes.IsNullOrEmpty())
 			{
-				if (floodVolumes > _VOLUMES_MAX)
+				if (totalVolumes > _VOLUMES_MAX)
 				{
-					Debug.LogError($"The shader can't manage more than {_VOLUMES_MAX} volumes and you try to use {floodVolumes} of them.\n" + $"The volumes count will be clamped to {_VOLUMES_MAX}", this);
-					floodVolumes = _VOLUMES_MAX;
+					Debug.LogError($"The shader can't manage more than {_VOLUMES_MAX} volumes and you try to use {totalVolumes} of them.\n" + $"The volumes count will be clamped to {_VOLUMES_MAX}", this);
+					totalVolumes = _VOLUMES_MAX;
 				}
 
 				var volumesCoords = VolCoords;
 				var volumesSizes = VolSizes;
-				for (var i = 0; i < floodVolumes; i++)
+				for (var i = 0; i < totalVolumes; i++)
 				{
 					var vol = volumes[i];
 					volumesCoords[i] = vol.Position;
 					volumesSizes[i] = vol.Size;
 				}
 
-				elevationInstance.SetFloat(ElevationFocusData._volumesCoordinatesQtyID, floodVolumes);
+				elevationInstance.SetFloat(ElevationFocusData._volumesCoordinatesQtyID, totalVolumes);
 				elevationInstance.SetVectorArray(ElevationFocusData._volumesCoordinatesID, volumesCoords);
 				elevationInstance.SetVectorArray(ElevationFocusData._volumesSizesID, volumesSizes);
 			}

@@ -288,10 +288,10 @@ namespace Rentetor.Rendering
         {
             Mesh result = new Mesh();
             int count = vertices.Length;
-            float a = Mathf.Sign(vertices[0].x - vertices[count - 1].x);
+            float directionX = Mathf.Sign(vertices[0].x - vertices[count - 1].x);
             // Angle taken from only the signs of the overall x and y direction, so it is one of a
             // few fixed values; it is stored in the tangent's w component.
-            float b = Mathf.Atan2(Mathf.Sign(vertices[0].y - vertices[count - 1].y), a);
+            float directionAngle = Mathf.Atan2(Mathf.Sign(vertices[0].y - vertices[count - 1].y), directionX);
             Vector3[] targetVertices = new Vector3[count];
             Vector3[] targetVertexNormals = new Vector3[count];
             Vector2[] targetUV = new Vector2[count];
@@ -307,19 +307,19 @@ namespace Rentetor.Rendering
             }
             
             float inv = 1f / count;
-            Vector4 armature = new Vector4(0 , 0, 0, 1f);
+            Vector4 color = new Vector4(0 , 0, 0, 1f);
             float currentLenght = 0f;
             Vector3 vec = vertices[count - 1] - vertices[0];
             vec = Vector3.Normalize(vec);
             Vector3 cross = Vector3.Cross(new Vector3(0f, 0f, -1f), vec);
-            Vector4 tangent = new Vector4(0f, 0f, -1f, b);
+            Vector4 tangent = new Vector4(0f, 0f, -1f, directionAngle);
             
             for(int i = 0; i < count; i++)
             {
                 Vector3 currentPos = vertices[i];
                 targetVertices[i] = currentPos;
 
-                Vector3 PrevPos;
+                Vector3 prevPos;
                 Vector3 nextPos;
 
                 if(i < count - 1)
@@ -337,7 +337,7 @@ namespace Rentetor.Rendering
                 if(i == 0)
                 {
                     targetUV[i] = new Vector2(0.5f, 0f);
-                    PrevPos = vertices[i] - new Vector4(0, -.1f, 0, 0);
+                    prevPos = vertices[i] - new Vector4(0, -.1f, 0, 0);
                 }
                 else
                 {
@@ -348,19 +348,19 @@ namespace Rentetor.Rendering
                     float horizontal = inv * i;
                     targetUV[i] = new Vector2(0.5f, vertical);
                     targetUV2[i] = new Vector2(0.5f, horizontal);
-                    PrevPos = vertices[i - 1];
+                    prevPos = vertices[i - 1];
                 }
 
                 targetTangent[i] = tangent;
 
                 if(_parabola)
                 {
-                    cross = Vector3.Cross(tangent, Vector3.Normalize(nextPos - PrevPos));
+                    cross = Vector3.Cross(tangent, Vector3.Normalize(nextPos - prevPos));
                 }
                 
                 
                 targetVertexNormals[i] = cross;
-                targetColor[i] = armature;
+                targetColor[i] = color;
             }
 
             // Marks the first vertex (curveEnd, the arrow tip) white; every other vertex keeps the

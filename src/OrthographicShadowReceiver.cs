@@ -206,9 +206,9 @@ namespace Rentetor.Rendering
             {
 				foreach (var data in pooledList)
 				{
-                    if (data.Receiver is IOrthographicVolumesCallback iOrthographicVolumesICallback)
+                    if (data.Receiver is IOrthographicVolumesCallback callback)
                     {
-                        iOrthographicVolumesICallback.UpdateVolumes();
+                        callback.UpdateVolumes();
                     }
                 }
             }

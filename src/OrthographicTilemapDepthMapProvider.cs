@@ -12,7 +12,7 @@ namespace Rentetor.Rendering
         /// -1 marks the layer as not yet looked up; NameToLayer also returns -1 for an unknown
         /// name, so a bad name is looked up again on each access.
         /// </summary>
-        int _targetLayerMask = -1;
+        int _targetLayer = -1;
         /// <summary>
         /// This layer is used to capture the depth map of the tilemap.
         /// </summary>
@@ -23,12 +23,12 @@ namespace Rentetor.Rendering
         {
             get
             {
-                if (_targetLayerMask == -1)
+                if (_targetLayer == -1)
                 {
-                    _targetLayerMask = LayerMask.NameToLayer(_targetLayerName);
+                    _targetLayer = LayerMask.NameToLayer(_targetLayerName);
                 }
 
-                return _targetLayerMask;
+                return _targetLayer;
             }
         }
 

@@ -341,8 +341,8 @@ namespace Rentetor.Rendering
             {
                 // The factory decides whether the simplified path applies, overriding any value
                 // set earlier through SimplifiedShadow.
-                _factory.Fill(_tilemap, EShadowVolumeType.Receiver, volumes.List, out var sameSimplestShadow);
-                SimplifiedShadow = sameSimplestShadow;
+                _factory.Fill(_tilemap, EShadowVolumeType.Receiver, volumes.List, out var simplifiedShadow);
+                SimplifiedShadow = simplifiedShadow;
                 // Registration assigns _tilemapID, which the float id, depth map ids and processor
                 // dictionary key all derive from.
                 _receiver.RegisterShadow(this, volumes.List, out _tilemapID,FloorElevation, SimplifiedShadow);

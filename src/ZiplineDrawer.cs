@@ -145,7 +145,7 @@ namespace Rentetor.Rendering
 
             float increment = 1f / vertexCount;
 
-            Vector4 tangent = new Vector4( 0f, 0f, 0f, 1f );
+            Vector4 color = new Vector4( 0f, 0f, 0f, 1f );
 
             float uvCoord = 0f;
 
@@ -155,7 +155,7 @@ namespace Rentetor.Rendering
 
             Vector3 normal = Vector3.Cross( new Vector3( 0, 0, -1 ), tangentDirection );
 
-            Vector4 tg = new Vector4( 0f, 0f, -1f, angle );
+            Vector4 tangent = new Vector4( 0f, 0f, -1f, angle );
 
             for( int i = 0; i < vertexCount; i++ )
             {
@@ -194,15 +194,15 @@ namespace Rentetor.Rendering
                     previousVertex = vertices[ i - 1 ];
                 }
 
-                tangents[ i ] = tg;
+                tangents[ i ] = tangent;
 
                 // Normal is perpendicular to the local direction, using neighbours clamped at the
                 // ends.
-                normal = Vector3.Cross( tg, ( nextVertex - previousVertex ).normalized );
+                normal = Vector3.Cross( tangent, ( nextVertex - previousVertex ).normalized );
                 normals[ i ] = normal;
 
                 // Colour carries the constant vector (0,0,0,1) at every vertex.
-                colors[ i ] = tangent;
+                colors[ i ] = color;
             }
 
             ziplineGeo.vertices = meshVertices;
