@@ -589,7 +589,7 @@ namespace Rentetor.Rendering
 				var textures = new Texture2D[TexturedShadowCount];
 				var posAndOrietntation = new Vector4[TexturedShadowCount];
 				var size = new float[TexturedShadowCount];
-				var IdArray = TexturedIDArray;
+				var idArray = TexturedIDArray;
 				var tempVector = new Vector4(0, 0, 0, 0);
 				#region setVolume values
 				for (int i = 0; i < shadowQuantity; i++)
@@ -616,7 +616,7 @@ namespace Rentetor.Rendering
 					material.SetFloatArray(TexturedVolumeSizeID, size);
 					for (int j = 0; j < TexturedShadowCount; j++)
 					{
-						material.SetTexture(IdArray[j], textures[j]);
+						material.SetTexture(idArray[j], textures[j]);
 					}
 
 					// The DISABLE keyword is enabled only when no textured shadow exists, so the

@@ -334,9 +334,9 @@ namespace Rentetor.Rendering
             _cachedCamera = cam;
 
             Shader.SetGlobalTexture(OrthographicShadowFactory.SpriteDepthID, _spriteDepth);
-            var aspect_height = cam.orthographicSize;
+            var halfHeight = cam.orthographicSize;
             Shader.SetGlobalFloat(OrthographicShadowFactory.CamDistanceID, _cameraDistance);
-            Shader.SetGlobalVector(OrthographicShadowFactory.CamParameterID, new Vector4(aspect_height * cam.aspect, aspect_height, 0, 0));
+            Shader.SetGlobalVector(OrthographicShadowFactory.CamParameterID, new Vector4(halfHeight * cam.aspect, halfHeight, 0, 0));
             Shader.SetGlobalMatrix(OrthographicShadowFactory.CamToWorldID, CamToWorld(cam));
             Shader.SetGlobalTexture(OrthographicShadowFactory.CustomDepthID, shadowRenderTarget);
 
@@ -882,8 +882,8 @@ namespace Rentetor.Rendering
             _visibilityShader.SetFloat(OrthographicShadowFactory.CamDistanceID, _cameraDistance);
             _visibilityShader.SetVector(CharacterVisibilityData.ScreenParamsID, Shader.GetGlobalVector(CharacterVisibilityData.ScreenParamsID));
 
-            var aspect_height = cam.orthographicSize;
-            _visibilityShader.SetVector(OrthographicShadowFactory.CamParameterID, new Vector4(aspect_height * cam.aspect, aspect_height, 0, 0));
+            var halfHeight = cam.orthographicSize;
+            _visibilityShader.SetVector(OrthographicShadowFactory.CamParameterID, new Vector4(halfHeight * cam.aspect, halfHeight, 0, 0));
             _visibilityShader.SetMatrix(OrthographicShadowFactory.CamToWorldID, CamToWorld(cam));
             _visibilityShader.SetVectorArray(CharacterVisibilityData.visibilityQuerySampleCoordinatesID, visibilityQuerySampleCoordinates);
             _visibilityShader.SetInt(CharacterVisibilityData.visibilityQuerySampleQuantityID, visibilityQuerySampleCoordinates.Length);

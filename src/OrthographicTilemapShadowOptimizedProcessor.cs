@@ -55,7 +55,7 @@ namespace Rentetor.Rendering
         {
             // The canvas callback is cleared during the manual renders so they don't trigger UI
             // canvas rebuilds, then restored afterwards.
-            var temp = _willRenderCanvasesFieldInfo.GetValue(null);
+            var willRenderCanvases = _willRenderCanvasesFieldInfo.GetValue(null);
             _willRenderCanvasesFieldInfo.SetValue(null, null);
             SetMaskTexture();
             
@@ -70,7 +70,7 @@ namespace Rentetor.Rendering
             RenderNormalWithSimpleDepthMaps();
             RenderSimpleDepthMaps();
             
-            _willRenderCanvasesFieldInfo.SetValue(null, temp);
+            _willRenderCanvasesFieldInfo.SetValue(null, willRenderCanvases);
         }
 
         private void SetMaskTexture()
