@@ -157,8 +157,6 @@ namespace Rentetor.Rendering
 			}
 
 			CleanStates();
-			// The targets are given back; the next visible frame takes them again and redraws the mask.
-			_renderAtLeastOnce = true;
 			ClearRenderTexture();
 		}
 
@@ -191,7 +189,6 @@ namespace Rentetor.Rendering
 			{
 				// Once hidden, the temporary textures are released and the next visible frame has
 				// to redraw the cached mask.
-				_renderAtLeastOnce = true;
 				ClearRenderTexture();
 			}
 		}
@@ -462,8 +459,13 @@ namespace Rentetor.Rendering
 			return _opacityCurrent > _OPACITY_PRECISION;
 		}
 
+		/// <summary>
+		/// Gives the temporary targets back; the cached mask goes with them, so the next visible
+		/// frame redraws it.
+		/// </summary>
 		private void ClearRenderTexture()
 		{
+			_renderAtLeastOnce = true;
 			if (_desaturatedFrame.IsNotNull())
 			{
 				_desaturatedFrame.ReleaseTemporary();
